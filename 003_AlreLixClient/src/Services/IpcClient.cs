@@ -1,0 +1,283 @@
+using System;
+using System.IO;
+using System.IO.Pipes;
+using System.Text;
+using System.Text.Json;
+using System.Threading;
+using System.Windows;
+using System.Windows.Threading;
+using System.Threading.Tasks;
+using AlreLix.Shared.Enums;
+using AlreLix.Shared.Ipc;
+using AlreLix.Shared.Models;
+
+namespace AlreLix.Client.Services;
+
+/// <summary>
+/// Keeps one pipe connection to the service open, reconnecting as needed. Writes from the read
+/// loop's replies and from UI-thread receipts share _pipeLock with the teardown in the finally
+/// block.
+/// </summary>
+public class IpcClient
+{
+    private readonly string _pipeName;
+    private readonly Dispatcher _dispatcher;
+    private NamedPipeClientStream? _pipeStream;
+    private StreamWriter? _writer;
+    private MainWindow? _currentWindow;
+    private readonly string _ipcToken;
+    private readonly object _pipeLock = new();
+
+    public IpcClient(Dispatcher dispatcher, string pipeName = "AlreLix_Ipc_Pipe", string? ipcToken = null)
+    {
+        _dispatcher = dispatcher;
+        _pipeName = pipeName;
+        // With no token given, the environment variable is read again. The hello always sends a
+        // string, empty when no token exists.
+        _ipcToken = ipcToken ?? Environment.GetEnvironmentVariable("ALRELIX_IPC_TOKEN");
+    }
+
+    public void Start(CancellationToken cancellationToken)
+    {
+        // Each pass connects with a 5-second timeout, sends hello, then reads one JSON message per
+        // line until the stream ends, an empty line arrives or cancellation is requested.
+        _ = Task.Run(async () =>
+        {
+            while (!cancellationToken.IsCancellationRequested)
+            {
+                try
+                {
+                    _pipeStream = new NamedPipeClientStream(".", _pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
+                    await _pipeStream.ConnectAsync(5000, cancellationToken);
+
+                    _writer = new StreamWriter(_pipeStream, Encoding.UTF8) { AutoFlush = true };
+                    var reader = new StreamReader(_pipeStream, Encoding.UTF8);
+
+                    // Send Hello
+                    var hello = new { Type = "hello", Client = "AlreLix.Client", Version = 2, Token = _ipcToken ?? string.Empty };
+                    var helloJson = JsonSerializer.Serialize(hello);
+                    await _writer.WriteLineAsync(helloJson);
+                    await _writer.FlushAsync();
+
+                    // Read loop
+                    while (_pipeStream.IsConnected && !cancellationToken.IsCancellationRequested)
+                    {
+                        var line = await reader.ReadLineAsync(cancellationToken);
+                        // An empty line, as well as end of stream, ends this connection and leads
+                        // to a reconnect.
+                        if (string.IsNullOrEmpty(line)) break;
+
+                        ProcessIpcMessage(line);
+                    }
+                }
+                catch (OperationCanceledException)
+                {
+                    break;
+                }
+                catch
+                {
+                    // Disconnected or error, wait before reconnect
+                    await Task.Delay(3000, cancellationToken);
+                }
+                finally
+                {
+                    // Teardown runs under the lock so a sender never writes to a disposed writer.
+                    // The null checks in each sender depend on these fields being cleared here.
+                    lock (_pipeLock)
+                    {
+                        _writer?.Dispose();
+                        _writer = null;
+                        _pipeStream?.Dispose();
+                        _pipeStream = null;
+                    }
+                }
+            }
+        }, cancellationToken);
+    }
+
+    private void Log(string msg)
+    {
+        try
+        {
+            var commonDataDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+            var logDir = Path.Combine(commonDataDir, "AlreLix", "logs");
+            Directory.CreateDirectory(logDir);
+            var logFile = Path.Combine(logDir, "client.log");
+            File.AppendAllText(logFile, $"[{DateTimeOffset.UtcNow:yyyy-MM-dd HH:mm:ss.fff}] [IpcClient] {msg}\r\n");
+        }
+        catch { }
+    }
+
+    /// <summary>
+    /// Static, so notice ids already shown stay remembered across reconnects for the life of the
+    /// process.
+    /// </summary>
+    private static readonly AlreLix.Shared.Services.ClientNotificationDeduplicator _deduplicator = new();
+
+    private void ProcessIpcMessage(string json)
+    {
+        try
+        {
+            var msg = JsonSerializer.Deserialize<IpcMessage>(json);
+            if (msg == null) return;
+
+            Log($"Received IPC command: type={msg.Type}");
+
+            if (msg.Type == IpcCommandType.Ping)
+            {
+                SendPong();
+                return;
+            }
+
+            if (msg.Type == IpcCommandType.CheckTts)
+            {
+                CheckTtsAndReply();
+                return;
+            }
+
+            if (msg.Type == IpcCommandType.ShowNotification && !string.IsNullOrEmpty(msg.PayloadJson))
+            {
+                var dto = JsonSerializer.Deserialize<NotificationDto>(msg.PayloadJson);
+                if (dto != null)
+                {
+                    // A repeated id shows no window and plays no speech, but is still acknowledged
+                    // as Displayed, so the service stops resending.
+                    if (!_deduplicator.TryProcess(dto.Id))
+                    {
+                        Log($"[Idempotent] Notification {dto.Id} already processed. Suppressing duplicate window & TTS.");
+                        SendAck(dto.Id, dto.ClassId, AlreLix.Shared.Enums.AckStatus.Displayed);
+                        return;
+                    }
+                    // Invoke runs on the UI thread because WPF windows are created and closed
+                    // there. A window still showing is closed first, so only one pop-up is ever
+                    // open.
+                    _dispatcher.Invoke(() =>
+                    {
+                        _currentWindow?.Close();
+                        _currentWindow = new MainWindow(dto, (status) =>
+                        {
+                            SendAck(dto.Id, dto.ClassId, status);
+                        });
+                        _currentWindow.Show();
+                        _currentWindow.Activate();
+
+                        // The Displayed receipt is sent only after Show, so it follows a real
+                        // display. Read or AutoClosed come later through the callback.
+                        SendAck(dto.Id, dto.ClassId, AlreLix.Shared.Enums.AckStatus.Displayed);
+                    });
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            Log($"Error in ProcessIpcMessage: {ex}");
+        }
+    }
+
+    private void CheckTtsAndReply()
+    {
+        try
+        {
+            Log("Checking TTS engine availability...");
+            using var synth = new System.Speech.Synthesis.SpeechSynthesizer();
+            // A zero voice count is reported as unavailable even when the engine itself loads.
+            var count = synth.GetInstalledVoices().Count;
+            var available = count > 0;
+            Log($"TTS check completed: available={available}, voiceCount={count}");
+
+            var ttsResult = new TtsCheckResultDto
+            {
+                Available = available,
+                VoiceCount = count
+            };
+
+            var ipcMsg = new IpcMessage
+            {
+                Type = IpcCommandType.TtsCheckResult,
+                PayloadJson = JsonSerializer.Serialize(ttsResult)
+            };
+
+            lock (_pipeLock)
+            {
+                if (_writer != null && _pipeStream != null && _pipeStream.IsConnected)
+                {
+                    _writer.WriteLine(JsonSerializer.Serialize(ipcMsg));
+                    _writer.Flush();
+                    Log("Sent TtsCheckResult to Service.");
+                }
+                else
+                {
+                    Log($"Failed to send TtsCheckResult: writer={_writer != null}, stream={_pipeStream != null}, connected={_pipeStream?.IsConnected}");
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            Log($"Exception in CheckTtsAndReply: {ex}");
+            // Any exception, including failure to create the synthesizer, is answered as
+            // unavailable with no voices, so the service still receives a reply.
+            var ttsResult = new TtsCheckResultDto { Available = false, VoiceCount = 0 };
+            var ipcMsg = new IpcMessage
+            {
+                Type = IpcCommandType.TtsCheckResult,
+                PayloadJson = JsonSerializer.Serialize(ttsResult)
+            };
+
+            lock (_pipeLock)
+            {
+                _writer?.WriteLine(JsonSerializer.Serialize(ipcMsg));
+                _writer?.Flush();
+            }
+        }
+    }
+
+    private void SendPong()
+    {
+        try
+        {
+            lock (_pipeLock)
+            {
+                if (_writer != null && _pipeStream != null && _pipeStream.IsConnected)
+                {
+                    var pong = new IpcMessage
+                    {
+                        Type = IpcCommandType.Pong,
+                        PayloadJson = DateTimeOffset.UtcNow.ToString("O")
+                    };
+                    // Pong and ack writes rely on AutoFlush set on the writer when it is created.
+                    _writer.WriteLine(JsonSerializer.Serialize(pong));
+                }
+            }
+        }
+        catch { }
+    }
+
+    private void SendAck(string msgId, string? classId, AlreLix.Shared.Enums.AckStatus status)
+    {
+        try
+        {
+            lock (_pipeLock)
+            {
+                // Receipts are dropped silently while disconnected; nothing queues them for the
+                // next connection.
+                if (_writer != null && _pipeStream != null && _pipeStream.IsConnected)
+                {
+                    var ack = new AckReceiptDto
+                    {
+                        MessageId = msgId,
+                        ClassId = classId,
+                        Status = status,
+                        Timestamp = DateTimeOffset.UtcNow
+                    };
+                    var msg = new IpcMessage
+                    {
+                        Type = IpcCommandType.AckStatus,
+                        PayloadJson = JsonSerializer.Serialize(ack)
+                    };
+                    _writer.WriteLine(JsonSerializer.Serialize(msg));
+                }
+            }
+        }
+        catch { }
+    }
+}
