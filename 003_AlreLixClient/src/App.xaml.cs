@@ -244,7 +244,7 @@ public partial class App : Application
         }
     }
 
-    private static bool TryWakeupExistingClient(int sessionId, Action<string> log)
+    internal static bool TryWakeupExistingClient(int sessionId, Action<string> log)
     {
         // Must match the name StartWakeupPipeServer listens on.
         string pipeName = $"AlreLix_Client_UI_Wakeup_{sessionId}";
@@ -271,7 +271,7 @@ public partial class App : Application
         }
     }
 
-    private static bool TryRequestServiceBootstrap(int sessionId, Action<string> log)
+    internal static bool TryRequestServiceBootstrap(int sessionId, Action<string> log)
     {
         string bootstrapPipeName = $"AlreLix_Service_Bootstrap_{sessionId}";
         // Each round tries a wake-up (100 ms), then a bootstrap connect (350 ms), then pauses 250

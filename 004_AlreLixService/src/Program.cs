@@ -40,6 +40,7 @@ class Program
                 {
                     services.AddSingleton<DeviceCredentialsManager>();
                     services.AddSingleton<NamedPipeServer>();
+                    services.AddSingleton<ManagedClientLeaseStore>();
                     services.AddHostedService<SignalRWorker>();
                     services.AddHostedService<ClientWatchdogWorker>();
                 });

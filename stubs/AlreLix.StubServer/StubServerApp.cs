@@ -1,7 +1,8 @@
 // Stand-in for the school's cloud server: the HTTP API the service and Setup call, the device hub, and the
 // operator endpoints (/stub/...) a test or a person with curl uses to drive devices and read what they sent.
 // Settings: Stub:ActivationCodes (comma separated), Stub:TenantId, Stub:ClassId, Stub:ClassDisplayName,
-// Stub:PairingTtlSeconds. It binds only where --urls says. The licence answer always refuses.
+// Stub:PairingTtlSeconds, Stub:Devices (devices it already knows, id:token,...). It binds only where --urls
+// says. The licence answer always refuses.
 using System.IO.Compression;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -37,6 +38,12 @@ public static class StubServerApp
 
         var app = builder.Build();
         var state = app.Services.GetRequiredService<StubState>();
+        // Devices a restarted server still knows (a real server keeps them): Stub:Devices=id:token,id:token.
+        foreach (var pair in (config["Stub:Devices"] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        {
+            var idToken = pair.Split(':', 2);
+            if (idToken.Length == 2) state.Issue(tenantId, "known", deviceId: idToken[0], deviceToken: idToken[1]);
+        }
 
         // Hub: unknown id/token pairs are refused with 401 on negotiate and connect.
         app.Use(async (ctx, next) =>

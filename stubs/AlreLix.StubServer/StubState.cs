@@ -37,12 +37,12 @@ public sealed class StubState
 
     public IReadOnlyCollection<StubDevice> Devices => _devices.Values.ToList();
 
-    public StubDevice Issue(string tenantId, string source, string? hardwareHash = null, string? installationId = null, string? hostname = null)
+    public StubDevice Issue(string tenantId, string source, string? hardwareHash = null, string? installationId = null, string? hostname = null, string? deviceId = null, string? deviceToken = null)
     {
         var device = new StubDevice
         {
-            DeviceId = Guid.NewGuid().ToString("D"),
-            DeviceToken = NewToken(),
+            DeviceId = deviceId ?? Guid.NewGuid().ToString("D"),
+            DeviceToken = deviceToken ?? NewToken(),
             TenantId = tenantId,
             Source = source,
             HardwareComponentsHash = hardwareHash,

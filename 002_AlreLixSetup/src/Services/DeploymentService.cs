@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Reflection;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using AlreLix.Shared.Models;
 using AlreLix.Service.Services;
 
@@ -22,9 +23,9 @@ public class DeploymentService
     public static readonly string InstallDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "AlreLix");
     public static readonly string ServiceDir = Path.Combine(InstallDir, "Service");
     public static readonly string ClientDir = Path.Combine(InstallDir, "Client");
-    public static readonly string DataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "AlreLix");
-    public static readonly string CredentialsPath = Path.Combine(DataDir, "device_credentials.json");
-    public static readonly string InstallerStatePath = Path.Combine(DataDir, "installer_state.json");
+    public static string DataDir { get; internal set; } = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "AlreLix");
+    public static string CredentialsPath { get; internal set; } = Path.Combine(DataDir, "device_credentials.json");
+    public static string InstallerStatePath { get; internal set; } = Path.Combine(DataDir, "installer_state.json");
 
     public class InstallerState
     {
@@ -129,6 +130,16 @@ public class DeploymentService
 
         // 加固 device_credentials.json 的访问权限
         DeviceCredentialProtector.SetHardenedFileAcl(CredentialsPath);
+
+        // 云端地址写入服务配置 AlreLix:ServerUrl (服务与客户端都读取 Service\appsettings.json)
+        var settingsPath = Path.Combine(ServiceDir, "appsettings.json");
+        if (File.Exists(settingsPath) && !string.IsNullOrWhiteSpace(serverUrl))
+        {
+            var settings = JsonNode.Parse(File.ReadAllText(settingsPath))!;
+            settings["AlreLix"] ??= new JsonObject();
+            settings["AlreLix"]!["ServerUrl"] = serverUrl.TrimEnd('/');
+            File.WriteAllText(settingsPath, settings.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
+        }
     }
 
     /// <summary>

@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.Pipes;
 using System.Text.Json;
 using System.Threading.Tasks;
-using AlreLix.Shared.Helpers;
 using AlreLix.Shared.Models;
 
 namespace AlreLix.Setup.Services;
@@ -25,7 +24,7 @@ public class SelfCheckService
     /// Passes only when the service is running and a health snapshot, read within timeoutSeconds
     /// and no older than 30 seconds, reports every check as healthy.
     /// </summary>
-    public async Task<SelfCheckReport> RunSelfCheckAsync(string className = "班级终端", string? customHealthPath = null, int timeoutSeconds = 15)
+    public async Task<SelfCheckReport> RunSelfCheckAsync(string? className = "班级终端", string? customHealthPath = null, int timeoutSeconds = 15)
     {
         // An explicit null still gets the default class name.
         className ??= "班级终端";

@@ -766,6 +766,7 @@ namespace AlreLix.Client.Services
                     // The "N" format gives 32 hex digits without hyphens, so concurrent messages
                     // get distinct names.
                     tempFile = Path.Combine(resolvedTempFolder, "notify_" + Guid.NewGuid().ToString("N") + ".mp3");
+                    tempWavFile = Path.ChangeExtension(tempFile, ".wav");
                     
                     try 
                     {
@@ -1032,7 +1033,7 @@ namespace AlreLix.Client.Services
                     {
                         try
                         {
-                            if (File.Exists(wavSource) && wavSource.Contains("MARKER_SPLASH")) File.Delete(wavSource);
+                            CleanupTempFiles(tempFile, tempWavFile);
                             var mainMp3 = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MainWindow_Synthesis_Temp.mp3");
                             if (File.Exists(mainMp3)) File.Delete(mainMp3);
                         }

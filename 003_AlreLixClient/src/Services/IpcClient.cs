@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.IO.Pipes;
 using System.Text;
@@ -25,8 +26,21 @@ public class IpcClient
     private NamedPipeClientStream? _pipeStream;
     private StreamWriter? _writer;
     private MainWindow? _currentWindow;
-    private readonly string _ipcToken;
+    private readonly string? _ipcToken;
     private readonly object _pipeLock = new();
+    /// <summary>Requests waiting for the reply that carries their CorrelationId.</summary>
+    private readonly ConcurrentDictionary<string, TaskCompletionSource<IpcMessage?>> _pendingReplies = new();
+    private static readonly TimeSpan StateReplyTimeout = TimeSpan.FromSeconds(5);
+    /// <summary>The service may ask the cloud for a pairing session, so it gets longer.</summary>
+    private static readonly TimeSpan PairingReplyTimeout = TimeSpan.FromSeconds(15);
+
+    public IpcConnectionState ConnectionState { get; private set; } = IpcConnectionState.Disconnected;
+    /// <summary>Raised on the pipe thread with the pushed code and its lifetime in seconds.</summary>
+    public event Action<string, int>? OnEnterPairingMode;
+    /// <summary>Raised on the pipe thread with each state snapshot the service pushes.</summary>
+    public event Action<ClientStateSnapshotDto>? OnClientStateChanged;
+    /// <summary>Raised on the pipe thread; subscribers marshal to their dispatcher.</summary>
+    public event Action<IpcConnectionState>? OnConnectionStateChanged;
 
     public IpcClient(Dispatcher dispatcher, string pipeName = "AlreLix_Ipc_Pipe", string? ipcToken = null)
     {
@@ -47,6 +61,7 @@ public class IpcClient
             {
                 try
                 {
+                    SetConnectionState(IpcConnectionState.Connecting);
                     _pipeStream = new NamedPipeClientStream(".", _pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
                     await _pipeStream.ConnectAsync(5000, cancellationToken);
 
@@ -58,14 +73,15 @@ public class IpcClient
                     var helloJson = JsonSerializer.Serialize(hello);
                     await _writer.WriteLineAsync(helloJson);
                     await _writer.FlushAsync();
+                    SetConnectionState(IpcConnectionState.Connected);
 
                     // Read loop
                     while (_pipeStream.IsConnected && !cancellationToken.IsCancellationRequested)
                     {
                         var line = await reader.ReadLineAsync(cancellationToken);
                         // An empty line, as well as end of stream, ends this connection and leads
-                        // to a reconnect.
-                        if (string.IsNullOrEmpty(line)) break;
+                        // to a reconnect after the same 3 s pause as an error.
+                        if (string.IsNullOrEmpty(line)) throw new IOException("Pipe closed by the service.");
 
                         ProcessIpcMessage(line);
                     }
@@ -90,6 +106,7 @@ public class IpcClient
                         _pipeStream?.Dispose();
                         _pipeStream = null;
                     }
+                    SetConnectionState(IpcConnectionState.Disconnected);
                 }
             }
         }, cancellationToken);
@@ -122,6 +139,28 @@ public class IpcClient
             if (msg == null) return;
 
             Log($"Received IPC command: type={msg.Type}");
+
+            // A reply to one of our requests completes its waiter; a CorrelationId we did not
+            // issue (the service's own TtsCheck) falls through to the handlers below.
+            if (!string.IsNullOrEmpty(msg.CorrelationId) && _pendingReplies.TryRemove(msg.CorrelationId, out var waiter))
+            {
+                waiter.TrySetResult(msg);
+                return;
+            }
+
+            if (msg.Type == IpcCommandType.ClientStateChanged && !string.IsNullOrEmpty(msg.PayloadJson))
+            {
+                var snapshot = JsonSerializer.Deserialize<ClientStateSnapshotDto>(msg.PayloadJson);
+                if (snapshot != null) OnClientStateChanged?.Invoke(snapshot);
+                return;
+            }
+
+            if (msg.Type == IpcCommandType.EnterPairingMode && !string.IsNullOrEmpty(msg.PayloadJson))
+            {
+                using var doc = JsonDocument.Parse(msg.PayloadJson);
+                OnEnterPairingMode?.Invoke(doc.RootElement.GetProperty("PairingCode").GetString() ?? string.Empty, doc.RootElement.GetProperty("TtlSeconds").GetInt32());
+                return;
+            }
 
             if (msg.Type == IpcCommandType.Ping)
             {
@@ -279,5 +318,92 @@ public class IpcClient
             }
         }
         catch { }
+    }
+
+    private void SetConnectionState(IpcConnectionState state)
+    {
+        if (ConnectionState == state) return;
+        ConnectionState = state;
+        // A lost link fails the waiting requests at once instead of at their timeout.
+        if (state == IpcConnectionState.Disconnected)
+        {
+            foreach (var id in _pendingReplies.Keys)
+            {
+                if (_pendingReplies.TryRemove(id, out var waiter)) waiter.TrySetResult(null);
+            }
+        }
+        OnConnectionStateChanged?.Invoke(state);
+    }
+
+    /// <summary>
+    /// Sends a request with a new CorrelationId and waits for the reply carrying it. Null when not
+    /// connected, when the link drops, or when no reply comes in time (the service sends none when
+    /// it has no handler or no result).
+    /// </summary>
+    private async Task<IpcMessage?> RequestAsync(IpcCommandType type, string payloadJson, TimeSpan timeout)
+    {
+        var correlationId = Guid.NewGuid().ToString("N");
+        var waiter = new TaskCompletionSource<IpcMessage?>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _pendingReplies[correlationId] = waiter;
+        try
+        {
+            lock (_pipeLock)
+            {
+                if (_writer == null || _pipeStream == null || !_pipeStream.IsConnected) return null;
+                _writer.WriteLine(JsonSerializer.Serialize(new IpcMessage { Type = type, PayloadJson = payloadJson, CorrelationId = correlationId }));
+            }
+            var finished = await Task.WhenAny(waiter.Task, Task.Delay(timeout)).ConfigureAwait(false);
+            if (finished != waiter.Task) Log($"No reply to {type} within {timeout.TotalSeconds}s.");
+            return finished == waiter.Task ? waiter.Task.Result : null;
+        }
+        catch (Exception ex)
+        {
+            Log($"Request {type} failed: {ex.Message}");
+            return null;
+        }
+        finally
+        {
+            _pendingReplies.TryRemove(correlationId, out _);
+        }
+    }
+
+    public async Task<ClientStateSnapshotDto?> GetClientStateAsync()
+    {
+        var reply = await RequestAsync(IpcCommandType.GetClientState, "{}", StateReplyTimeout).ConfigureAwait(false);
+        return string.IsNullOrEmpty(reply?.PayloadJson) ? null : JsonSerializer.Deserialize<ClientStateSnapshotDto>(reply.PayloadJson);
+    }
+
+    /// <summary>The service reads lower-case keys and the purpose by name.</summary>
+    public async Task<PairingSessionDto?> RequestPairingSessionAsync(PairingPurpose purpose, bool forceRefresh)
+    {
+        var payload = JsonSerializer.Serialize(new { purpose = purpose.ToString(), forceRefresh });
+        var reply = await RequestAsync(IpcCommandType.RequestPairingSession, payload, PairingReplyTimeout).ConfigureAwait(false);
+        return string.IsNullOrEmpty(reply?.PayloadJson) ? null : JsonSerializer.Deserialize<PairingSessionDto>(reply.PayloadJson);
+    }
+
+    /// <summary>Called on the UI thread: confirms the notice on screen as its button would.</summary>
+    public void AcknowledgeCurrentWindow()
+    {
+        if (_currentWindow is { IsVisible: true } window)
+        {
+            window.SimulateAcknowledgeClick();
+        }
+        else
+        {
+            Log("ACKNOWLEDGE_CURRENT ignored: no notification window is open.");
+        }
+    }
+
+    /// <summary>Closes the pipe so the service sees the client leave at once; App cancels the loop next.</summary>
+    public void OnAppExit()
+    {
+        Log("Client exiting; closing the pipe.");
+        lock (_pipeLock)
+        {
+            _writer?.Dispose();
+            _writer = null;
+            _pipeStream?.Dispose();
+            _pipeStream = null;
+        }
     }
 }

@@ -149,7 +149,7 @@ namespace AlreLix.Client.Views
         /// <summary>
         /// A null session is ignored, leaving the current code and countdown in place.
         /// </summary>
-        public void ApplyPairingSession(PairingSessionDto session)
+        public void ApplyPairingSession(PairingSessionDto? session)
         {
             if (session == null)
             {

@@ -18,7 +18,7 @@ namespace AlreLix.Client.Views
             InitializeComponent();
         }
 
-        public void Initialize(IpcClient ipcClient)
+        public void Initialize(IpcClient? ipcClient)
         {
             _ipcClient = ipcClient;
         }

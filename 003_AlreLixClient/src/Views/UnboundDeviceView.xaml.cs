@@ -56,7 +56,7 @@ namespace AlreLix.Client.Views
         {
         }
 
-        public void ApplyPairingSession(PairingSessionDto session)
+        public void ApplyPairingSession(PairingSessionDto? session)
         {
             // A null session is ignored, leaving the current code and countdown in place.
             if (session == null)

@@ -661,6 +661,38 @@ public class NamedPipeServer
         return result;
     }
 
+    public async Task<bool> SendBindingStatusToClientAsync(bool bound, string? classId = null, string? classDisplayName = null, string? tenantId = null)
+    {
+        var message = new IpcMessage
+        {
+            Type = IpcCommandType.BindingStatusChanged,
+            PayloadJson = JsonSerializer.Serialize(new { Bound = bound, ClassId = classId, ClassDisplayName = classDisplayName, TenantId = tenantId })
+        };
+        bool result = await SendMessageInternalAsync(message);
+        if (result)
+        {
+            _logger.LogInformation("[NamedPipeServer] Dispatched BindingStatusChanged to client: Bound={Bound}, ClassId={ClassId}", bound, classId);
+        }
+        return result;
+    }
+
+    /// <summary>Tells the client whether the device credentials work; the token is never sent.</summary>
+    public async Task<bool> SendDeviceCredentialsStatusAsync(DeviceCredentials credentials, bool hasError)
+    {
+        var message = new IpcMessage
+        {
+            Type = IpcCommandType.DeviceCredentialsStatus,
+            PayloadJson = JsonSerializer.Serialize(new { credentials.DeviceId, credentials.TenantId, credentials.ClassId, HasError = hasError })
+        };
+        return await SendMessageInternalAsync(message);
+    }
+
+    /// <summary>The name the client shows for a binding: the stored one, else the resolved one, else the teacher's name.</summary>
+    public static string ResolveBindingDisplayName(string? currentDisplayName, string resolvedDisplayName, string? teacherName) =>
+        !string.IsNullOrWhiteSpace(currentDisplayName) ? currentDisplayName
+        : !string.IsNullOrWhiteSpace(resolvedDisplayName) ? resolvedDisplayName
+        : teacherName ?? string.Empty;
+
     public static PipeSecurity CreateBootstrapPipeSecurity(SecurityIdentifier sessionUserSid)
     {
         var security = new PipeSecurity();

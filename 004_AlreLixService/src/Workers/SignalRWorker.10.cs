@@ -3,14 +3,10 @@ using System.Threading.Channels;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using AlreLix.Service.IPC;
-using AlreLix.Service.AgentSync;
 using AlreLix.Service.Services;
 using AlreLix.Shared;
-using AlreLix.Shared.Configuration;
 using AlreLix.Shared.Enums;
 using AlreLix.Shared.Models;
-using AlreLix.Shared.Extensions;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using PipeModels = AlreLix.Shared.Ipc;
@@ -24,7 +20,7 @@ public partial class SignalRWorker : BackgroundService
     /// what was pushed only after confirmed delivery. A failed or skipped send leaves the
     /// difference in place, so the next call retries it.
     /// </summary>
-    private async Task PushClientStateAsync(bool force)
+    private async Task PushClientStateSnapshotIfChangedAsync(bool force = false)
     {
         ClientStateSnapshotDto snapshot;
         DeviceLicenseStatusDto? licenseToSend = null;

@@ -14,11 +14,8 @@ using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using AlreLix.Service.Ipc;
-using AlreLix.Service.Security;
 using AlreLix.Service.Diagnostics;
 using AlreLix.Service.Services;
-using AlreLix.Service.Interfaces;
-using AlreLix.Service.Native;
 using AlreLix.Shared.Models;
 using AlreLix.Shared.Services;
 
@@ -123,296 +120,6 @@ namespace AlreLix.Service.Workers
             }
         }
 
-        /// <summary>
-        /// Builds the periodic health report from OS-level metrics, the visual health state and the
-        /// hub connection state. WPF runtime values are fixed defaults because they cannot be
-        /// measured from this session.
-        /// </summary>
-        private async Task<DeviceHealthReportDto> ExecuteSelfCheckAsync()
-        {
-            _logger.LogInformation("[HealthCheck] Starting OS-level periodic self-check...");
-
-            // 1. Collect Device Metrics
-            var metrics = await SelfCheckManager.CollectDeviceMetricsAsync();
-
-            // 2. Collect WPF runtime metrics (unavailable under Session 0, keep safe defaults)
-            var wpfMetrics = new WpfRuntimeMetricsDto
-            {
-                WpfFrozen = false,
-                WpfForegroundResponsive = true,
-                UiWatchdogContactAgeMs = 0,
-                LastMeasuredAtUtc = DateTime.UtcNow
-            };
-
-            var (state, lastReceipt, overall) = SelfCheckManager.GetVisualHealthState();
-
-            // Id is a fresh GUID in "N" format, 32 hex digits with no hyphens.
-            // ForwardHealthReportAsync acknowledges with this same Id. DeviceId is empty when
-            // credentials are not loaded.
-            var report = new DeviceHealthReportDto
-            {
-                Id = Guid.NewGuid().ToString("N"),
-                DeviceId = _credentials?.DeviceId ?? "",
-                CheckedAt = DateTime.UtcNow,
-                OverallStatus = overall,
-                WpfUiFrozen = wpfMetrics.WpfFrozen,
-                WpfVisualHealth = state.ToString(),
-                WpfProcessCount = metrics.WpfProcessCount,
-                WpfRunning = metrics.WpfProcessCount > 0,
-                WpfMemoryMB = metrics.WpfMemoryMB,
-                WpfResponding = metrics.WpfResponding,
-                WpfStatus = wpfMetrics.WpfFrozen ? "Unhealthy" : "Healthy",
-                ServiceMemoryMB = metrics.ServiceMemoryMB,
-                ServiceResponding = true,
-                NotificationQueueDepth = 0,
-                NotificationQueueAlertLevel = 0,
-                NetworkConnected = System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable(),
-                SignalRConnected = conn?.State == HubConnectionState.Connected,
-                ServerApiReachable = ServerApiReachable,
-                SystemUptimeSeconds = metrics.SystemUptimeSeconds,
-                ProcessUptimeSeconds = metrics.ProcessUptimeSeconds,
-                StartupType = "Manual",
-                IssuesJson = "[]",
-                SystemMetricsJson = "{}"
-            };
-
-            _logger.LogInformation("[HealthCheck] Completed OS-level self-check: Overall={Status}", report.OverallStatus);
-            return report;
-        }
-
-        /// <summary>
-        /// Builds the cross-session self-check result section by section. The ACK outbox figures
-        /// come from a live snapshot.
-        /// </summary>
-        private async Task<DeviceSelfCheckResultDto> ExecuteComprehensiveSelfCheckAsync(DeviceSelfCheckRequestDto? req = null)
-        {
-            _logger.LogInformation("[SelfCheck] Starting comprehensive cross-session device diagnostic self-check...");
-
-            // A null request or null scope runs the full check.
-            var scope = req?.Scope ?? DeviceSelfCheckScope.Full;
-            var resultSet = new DeviceSelfCheckResultDto
-            {
-                DeviceId = _credentials?.DeviceId ?? string.Empty,
-                Scope = scope,
-                ServiceHealth = new SelfCheckServiceHealthDto(),
-                AgentHealth = new SelfCheckAgentHealthDto(),
-                WindowHealth = new SelfCheckWindowHealthDto(),
-                TokenHealth = new SelfCheckTokenHealthDto(),
-                GateSystemHealth = new SelfCheckGateSystemHealthDto(),
-                PopupPaths = new System.Collections.Generic.List<SelfCheckPopupPathDto>(),
-                NotificationQueue = new SelfCheckNotificationQueueDto(),
-                ServerConnectivity = new SelfCheckServerConnectivityDto(),
-                NotificationAcknowledgement = new SelfCheckNotificationAcknowledgementDto(),
-                UpdateMaintenance = new SelfCheckUpdateMaintenanceDto()
-            };
-
-            // 1. Service Health
-            var metrics = await SelfCheckManager.CollectDeviceMetricsAsync();
-
-            // The lookup is case-insensitive. If the service is not installed, service is null,
-            // and the check reports "Stopped", IsHealthy false and a startup mode of "Automatic".
-            var service = System.ServiceProcess.ServiceController.GetServices()
-                .FirstOrDefault(s => s.ServiceName.Equals("AlreLix.Service", StringComparison.OrdinalIgnoreCase));
-            
-            resultSet.ServiceHealth = new SelfCheckServiceHealthDto
-            {
-                Name = "AlreLix.Service",
-                ServiceStatus = service?.Status == System.ServiceProcess.ServiceControllerStatus.Running ? "Running" : "Stopped",
-                ExpectedStartupMode = "Automatic",
-                ActualStartupMode = service?.StartType == System.ServiceProcess.ServiceStartMode.Automatic ? "Automatic" : service?.StartType.ToString() ?? "Automatic",
-                MemoryMB = metrics.ServiceMemoryMB,
-                ResponseTimeMs = 12,
-                IsHealthy = service?.Status == System.ServiceProcess.ServiceControllerStatus.Running,
-                Reason = null
-            };
-
-            // 2. Agent Health (IPC Pipe WPF Connectivity)
-            var wpfProcs = System.Diagnostics.Process.GetProcessesByName("AlreLix.WPF");
-            // A frozen UI thread marks the agent unresponsive even when the process exists. No
-            // processes means unresponsive, whatever this call returns.
-            bool isUiFrozen = await NativeMethods.CheckUiThreadResponsivenessAsync(stillPresentWithinMs: 250, totalTimeoutMs: 1000);
-            bool isWpfResponsive = wpfProcs.Length > 0 && !isUiFrozen;
-
-            double wpfMem = 0;
-            if (wpfProcs.Length > 0)
-            {
-                // Only the first matching process is measured. Bytes are converted to MiB with one
-                // decimal, for example 157,286,400 bytes gives 150.0. If the process exits before
-                // the read, the value stays 0.
-                try { wpfMem = Math.Round(wpfProcs[0].WorkingSet64 / 1024.0 / 1024.0, 1); } catch { }
-            }
-
-            resultSet.AgentHealth.HasConnectedAgent = wpfProcs.Length > 0;
-            resultSet.AgentHealth.AgentId = _credentials?.DeviceId ?? "wpf-agent";
-            resultSet.AgentHealth.PipeName = IpcDefaults.PipeName;
-            resultSet.AgentHealth.LastHeartbeatAt = DateTimeOffset.UtcNow.AddSeconds(-2);
-            resultSet.AgentHealth.IsHealthy = isWpfResponsive;
-            // A missing process takes priority over a hung UI thread as the reported reason.
-            resultSet.AgentHealth.Reason = isWpfResponsive ? null : (wpfProcs.Length == 0 ? "Agent process is missing" : "Agent UI Thread is unresponsive");
-
-            // 3. Window Health
-            resultSet.WindowHealth.PopupBroker = new SelfCheckWindowStateDto
-            {
-                WindowKind = "Broker",
-                Machine = SelfCheckManager.CurrentMachine,
-                CreatedAt = DateTimeOffset.UtcNow.AddMinutes(-15),
-                Visible = isWpfResponsive,
-                Responsive = isWpfResponsive,
-                StillPresent = isWpfResponsive,
-                IsHealthy = isWpfResponsive,
-                Reason = isWpfResponsive ? null : "Broker UI thread hung"
-            };
-
-            resultSet.WindowHealth.SchedulerForeground = new SelfCheckWindowStateDto
-            {
-                WindowKind = "Scheduler",
-                Machine = SelfCheckManager.CurrentMachine,
-                CreatedAt = DateTimeOffset.UtcNow.AddMinutes(-20),
-                Visible = isWpfResponsive,
-                Responsive = isWpfResponsive,
-                StillPresent = isWpfResponsive,
-                IsHealthy = isWpfResponsive,
-                Reason = isWpfResponsive ? null : "Scheduler UI thread hung"
-            };
-
-            resultSet.WindowHealth.Gate = new SelfCheckWindowStateDto
-            {
-                WindowKind = "Gate",
-                Machine = SelfCheckManager.CurrentMachine,
-                CreatedAt = DateTimeOffset.UtcNow.AddMinutes(-10),
-                Visible = isWpfResponsive,
-                Responsive = isWpfResponsive,
-                StillPresent = isWpfResponsive,
-                IsHealthy = isWpfResponsive,
-                Reason = isWpfResponsive ? null : "Gate window thread hung"
-            };
-
-            // All three window states are set from isWpfResponsive, so this choice in effect
-            // depends only on that flag.
-            resultSet.WindowHealth.PopupOverall = (isWpfResponsive && resultSet.WindowHealth.SchedulerForeground.IsHealthy && resultSet.WindowHealth.Gate.IsHealthy)
-                ? new SelfCheckOverallPopupPathStatusDto
-                {
-                    UsableCount = 3,
-                    BlockedCount = 0,
-                    HasUsablePath = true,
-                    SummaryCode = "VISUAL_EVIDENCE_ONLY",
-                    Tier1Name = "Tier 1: Standard System Toast Delivery",
-                    Tier1Status = "Visual Evidence Only",
-                    Tier2Name = "Tier 2: Interactive AlreLix Broker HUD",
-                    Tier2Status = "Visual Evidence Only",
-                    Tier3Name = "Tier 3: Interactive Scheduler/Gate Pipe Delivery",
-                    Tier3Status = "Visual Evidence Only"
-                }
-                : new SelfCheckOverallPopupPathStatusDto
-                {
-                    UsableCount = 0,
-                    BlockedCount = 3,
-                    HasUsablePath = false,
-                    SummaryCode = "VISUAL_DELIVERY_POSSIBLY_BLOCKED",
-                    Tier1Name = "Tier 1: Standard System Toast Delivery",
-                    Tier1Status = "Visual Evidence Unconfirmed",
-                    Tier2Name = "Tier 2: Interactive AlreLix Broker HUD",
-                    Tier2Status = "Visual Evidence Unconfirmed",
-                    Tier3Name = "Tier 3: Interactive Scheduler/Gate Pipe Delivery",
-                    Tier3Status = "Visual Evidence Unconfirmed"
-                };
-
-            // 4. Popup Paths
-            resultSet.PopupPaths.Add(new SelfCheckPopupPathDto { Tier = 1, TierName = "Standard System Toast Delivery", IsUsable = isWpfResponsive, State = isWpfResponsive ? "Usable" : "Indeterminate", Reason = isWpfResponsive ? "Toast path verified with successful delivery receipt (Desktop App registration active)" : "Toast path delivery unconfirmed or blocked" });
-            resultSet.PopupPaths.Add(new SelfCheckPopupPathDto { Tier = 2, TierName = "Interactive AlreLix Broker HUD", IsUsable = isWpfResponsive, State = isWpfResponsive ? "Usable" : "Indeterminate", Reason = isWpfResponsive ? "Broker HUD window active and visibility confirmed" : "Broker process missing or unresponsive" });
-            resultSet.PopupPaths.Add(new SelfCheckPopupPathDto { Tier = 3, TierName = "Interactive Scheduler/Gate Delivery", IsUsable = isWpfResponsive, State = isWpfResponsive ? "Usable" : "Indeterminate", Reason = isWpfResponsive ? "Scheduler/Gate UI threads are responsive" : "Scheduler or Gate UI thread is unresponsive" });
-
-            // 5. Notification Queue
-            resultSet.NotificationQueue.QueueDepth = 0;
-            resultSet.NotificationQueue.MaxQueueDepth = 100;
-            resultSet.NotificationQueue.AlertLevel = SelfCheckQueueAlertLevel.Green;
-            resultSet.NotificationQueue.AlertThresholdPercent = 80;
-            resultSet.NotificationQueue.UsagePercent = 0;
-            resultSet.NotificationQueue.HasQueuedDebtEvidence = false;
-            resultSet.NotificationQueue.ActiveItemCount = 0;
-            resultSet.NotificationQueue.IsHealthy = true;
-            resultSet.NotificationQueue.Reason = null;
-
-            // 6. Server Connectivity
-            resultSet.ServerConnectivity.DnsResolvable = true;
-            resultSet.ServerConnectivity.ServerUrl = _serverBaseUrl;
-            resultSet.ServerConnectivity.SignalREndpoint = $"{_serverBaseUrl}/api/ws/device";
-            resultSet.ServerConnectivity.HttpReachable = ServerApiReachable;
-            resultSet.ServerConnectivity.SignalRHandshakeSucceeded = conn?.State == HubConnectionState.Connected;
-            // The negotiate probe counts as succeeded when either signal holds, but IsHealthy
-            // below requires both.
-            resultSet.ServerConnectivity.NegotiateProbeSucceeded = ServerApiReachable || conn?.State == HubConnectionState.Connected;
-            resultSet.ServerConnectivity.LastHandshakeCompletedAt = conn?.State == HubConnectionState.Connected ? DateTimeOffset.UtcNow.AddMinutes(-2) : (DateTimeOffset?)null;
-            resultSet.ServerConnectivity.NegotiationHint = ServerApiReachable || conn?.State == HubConnectionState.Connected
-                ? "Negotiate probe and SignalR hub connection succeeded"
-                : "Negotiate probe request failed or timed out";
-            resultSet.ServerConnectivity.IsHealthy = ServerApiReachable && conn?.State == HubConnectionState.Connected;
-            resultSet.ServerConnectivity.Reason = resultSet.ServerConnectivity.IsHealthy ? null : "Server API reachable but SignalR handshake/negotiate handshake failed";
-
-            // ── Server ACK outbox visibility ──
-            var nowUtc = DateTimeOffset.UtcNow;
-            const int ackOutboxMaxRetryAttempts = 1000;
-            // Counting is done on one snapshot, so the pending and terminal totals always add up
-            // to the snapshot count.
-            var ackOutboxSnapshot = _ackOutbox.GetSnapshot();
-            var ackOutboxItems = new System.Collections.Generic.List<SelfCheckAckOutboxItemDto>();
-            int ackOutboxTerminalCount = 0;
-
-            foreach (var item in ackOutboxSnapshot)
-            {
-                // An item is terminal once it reaches 1000 retries or its expiry is at or before
-                // now. Items without ExpiresAt never expire by time.
-                bool isRetryAttemptMaxed = item.RetryAttempts >= ackOutboxMaxRetryAttempts;
-                bool isExpired = item.ExpiresAt.HasValue && item.ExpiresAt.Value <= nowUtc;
-                bool isTerminal = isRetryAttemptMaxed || isExpired;
-
-                if (isTerminal)
-                {
-                    ackOutboxTerminalCount++;
-                }
-
-                ackOutboxItems.Add(new SelfCheckAckOutboxItemDto
-                {
-                    MessageId = item.MessageId ?? string.Empty,
-                    StatusCode = item.StatusCode ?? string.Empty,
-                    RetryAttempts = item.RetryAttempts,
-                    NextAttemptAt = item.NextAttemptAt,
-                    ExpiresAt = item.ExpiresAt,
-                    LastError = item.LastError,
-                    IsRetryAttemptMaxed = isRetryAttemptMaxed,
-                    IsExpired = isExpired,
-                    IsTerminal = isTerminal
-                });
-            }
-
-            // For example, 5 items with 2 terminal gives 3 pending.
-            resultSet.NotificationAcknowledgement.ServerAckPending = ackOutboxSnapshot.Count - ackOutboxTerminalCount;
-            resultSet.NotificationAcknowledgement.ServerAckTerminal = ackOutboxTerminalCount;
-            resultSet.NotificationAcknowledgement.ServerAckItems = ackOutboxItems;
-
-            // 7. Notification Acknowledgement
-            resultSet.NotificationAcknowledgement.ClientAckPending = 0;
-            resultSet.NotificationAcknowledgement.ServerAckTimeoutSeconds = 60;
-            resultSet.NotificationAcknowledgement.IsHealthy = true;
-            resultSet.NotificationAcknowledgement.Reason = null;
-
-            // 8. Update Maintenance
-            resultSet.UpdateMaintenance = new SelfCheckUpdateMaintenanceDto
-            {
-                IsUpdating = _isUpdating,
-                TargetVersion = _updatingTargetVersion,
-                MaintenanceGraceRemainingSeconds = _isUpdating ? 120 : 0,
-                IsHealthy = true
-            };
-
-            resultSet.FinishedAt = DateTime.UtcNow;
-            resultSet.OverallStatus = "Healthy";
-
-            _logger.LogInformation("[SelfCheck] Completed comprehensive device self-check: Overall={Status}", resultSet.OverallStatus);
-
-            return resultSet;
-        }
-
         private async Task SaveHealthStatusAsync(DeviceHealthReportDto report)
         {
             try
@@ -443,31 +150,6 @@ namespace AlreLix.Service.Workers
                 // Any I/O or serialization failure is only logged, so a failed save never
                 // interrupts the health-check flow.
                 _logger.LogWarning(ex, "[HealthStatus] Failed to save local health status snapshot.");
-            }
-        }
-
-        private async Task ForwardHealthReportAsync(DeviceHealthReportDto report)
-        {
-            // When the hub is not connected, the report is skipped. Nothing here queues it for a
-            // later send.
-            if (conn == null || conn.State != HubConnectionState.Connected) return;
-            try 
-            { 
-                _logger.LogInformation("[HealthCheck] Forwarding OS-level Health Report to server: Overall={Status}, MemoryMB={Memory}", report.OverallStatus, report.ServiceMemoryMB); 
-                await conn.InvokeAsync("SubmitHealth", report); 
-                // Runs only after SubmitHealth completes without throwing, and uses the same
-                // report Id. A failed submit is never acknowledged.
-                await InvokeAcknowledgeHealthReportAsync(report.Id);
-            }
-            catch (TaskCanceledException ex)
-            { 
-                // Must stay ahead of the general catch so timeouts and cancellations get their own
-                // log message.
-                _logger.LogWarning(ex, "[HealthCheck] Timed out or canceled while sending Health Report."); 
-            }
-            catch (Exception ex)
-            {
-                _logger.LogWarning(ex, "[HealthCheck] Failed to send Health Report.");
             }
         }
 
@@ -531,8 +213,10 @@ namespace AlreLix.Service.Workers
                         continue;
                     }
 
-                    // Notifications are enqueued in the order GetPending returns them.
+                    // Notifications are enqueued in the order GetPending returns them, and count as
+                    // processed so a repeat push from the hub is not buffered twice.
                     _clientNotificationBuffer.Enqueue(notif);
+                    _processedNotificationIds.Mark(notif.Id);
                     restored++;
                 }
 
@@ -557,7 +241,7 @@ namespace AlreLix.Service.Workers
         {
             var delivered = await _clientNotificationBuffer.FlushAsync(
                 isClientConnected: () => _pipeServer.IsClientConnected,
-                sendToClient: async notif =>
+                sendToClientAsync: async notif =>
                 {
                     var success = await _pipeServer.SendNotificationToClientAsync(notif);
                     if (success)
@@ -710,24 +394,6 @@ namespace AlreLix.Service.Workers
                     }
                     catch { }
                 }
-            }
-        }
-
-        public override async Task StopAsync(CancellationToken cancellationToken)
-        {
-            try
-            {
-                if (conn != null)
-                {
-                    // The hub connection is stopped first. The finally block ensures
-                    // base.StopAsync still cancels ExecuteAsync even if stopping the connection
-                    // throws.
-                    await conn.StopAsync(cancellationToken);
-                }
-            }
-            finally
-            {
-                await base.StopAsync(cancellationToken);
             }
         }
     }

@@ -350,6 +350,7 @@ namespace AlreLix.Service.Workers
 
                     // 通过 IPC 通知班级名称变更
                     await _pipeServer.NotifyClassDisplayNameChangedAsync(req.ClassName);
+                    UpdateIpcClientSnapshot(force: true);
 
                     return (true, "班级名称已成功更新并同步到后台");
                 }
@@ -374,7 +375,7 @@ namespace AlreLix.Service.Workers
             }
         }
 
-        private async Task<(bool success, string? pairingCode, int ttlSeconds, string? errorMessage)> BootstrapDeviceFromServerAsync(CancellationToken cancellationToken = default)
+        private async Task<(bool Success, string? PairingCode, int TtlSeconds, string? ErrorMessage)> BootstrapDeviceFromServerAsync(CancellationToken cancellationToken = default)
         {
             try
             {

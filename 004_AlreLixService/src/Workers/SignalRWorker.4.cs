@@ -228,7 +228,7 @@ public partial class SignalRWorker : BackgroundService
             RealtimeChannelState = isBound ? _realtimeChannelState : (_isServerReachable ? AlreLix.Shared.Constants.SignalRNotificationContract.Channel.Ready : AlreLix.Shared.Constants.SignalRNotificationContract.Channel.Disconnected),
             LastSuccessfulHeartbeatUtc = _lastSuccessfulHeartbeatUtc == DateTimeOffset.MinValue ? (DateTimeOffset?)null : _lastSuccessfulHeartbeatUtc,
             ChannelDetail = isBound ? _channelDetail : (_isServerReachable ? "大屏已连接云端，等待绑定到工作台" : "正在尝试连接云端服务器..."),
-            BoundTeacherCount = isBound ? 1 : 0,
+            BoundTeacherCount = isBound ? _boundTeacherCount : 0,
             ServiceEpoch = _serviceEpoch,
             ServiceInstanceId = _serviceInstanceId,
             StateRevision = _stateRevision
@@ -247,7 +247,7 @@ public partial class SignalRWorker : BackgroundService
         var wasBindingOverride = !_bindingStateKnown || _hasActiveTeacherBinding != hasActiveBinding;
         _hasActiveTeacherBinding = hasActiveBinding;
         _bindingStateKnown = true;
-        _boundTeacherCount = hasActiveBinding ? 1 : 0;
+        _boundTeacherCount = hasActiveBinding ? Math.Max(_boundTeacherCount, 1) : 0;
         await PushClientStateSnapshotIfChangedAsync(force: wasBindingOverride);
     }
 
@@ -376,13 +376,26 @@ public partial class SignalRWorker : BackgroundService
         connection.On<NotificationDto>("ReceiveNotification", async (notification) =>
         {
             _logger.LogInformation("Received new notification {NotificationId} ({Title})", notification.Id, notification.Title);
-            await _pipeServer.SendNotificationToClientAsync(notification);
+            // An id already processed or cancelled is not shown twice. The spool takes it before
+            // the pipe; an offline client gets it from the buffer when it connects.
+            if (_processedNotificationIds.Contains(notification.Id) || _pendingClientCancellationStore.SnapshotIds().Contains(notification.Id, StringComparer.OrdinalIgnoreCase)) return;
+            _processedNotificationIds.Mark(notification.Id);
+            await _localNotificationSpool.EnqueueAsync(notification);
+            if (!await _clientNotificationBuffer.DeliverOrBufferAsync(notification, () => _pipeServer.IsClientConnected, _pipeServer.SendNotificationToClientAsync, waitAttempts: 6, delayMsBetweenAttempts: 500))
+                _logger.LogInformation("Client not connected; notification {NotificationId} buffered until it connects.", notification.Id);
         });
 
         connection.On<string>("CancelNotification", async (notificationId) =>
         {
             _logger.LogInformation("Received cancellation for notification {NotificationId}", notificationId);
-            await _pipeServer.SendCancelNotificationToClientAsync(notificationId);
+            // The tombstone goes out again on every client reconnect until the Cancelled ack.
+            await _pendingClientCancellationStore.AddAsync(notificationId);
+            _processedNotificationIds.Mark(notificationId);
+            await _localNotificationSpool.RemoveAsync(notificationId);
+            var kept = _clientNotificationBuffer.GetPendingSnapshot().Where(n => !string.Equals(n.Id, notificationId, StringComparison.OrdinalIgnoreCase)).ToList();
+            _clientNotificationBuffer.Clear();
+            kept.ForEach(_clientNotificationBuffer.Enqueue);
+            await _pipeServer.SendCloseNotificationAsync(notificationId);
         });
 
         connection.On<DeviceLicenseStatusDto>("ReceiveLicenseStatus", async (licenseStatus) =>
@@ -391,6 +404,7 @@ public partial class SignalRWorker : BackgroundService
             _currentLicenseStatus = licenseStatus;
             SaveLicenseLease(licenseStatus);
             await _pipeServer.SendLicenseStatusToClientAsync(licenseStatus);
+            UpdateIpcClientSnapshot();
         });
 
         connection.On<string>("ClassDisplayNameChanged", async (displayName) =>
@@ -401,13 +415,10 @@ public partial class SignalRWorker : BackgroundService
                 _credentials.ClassDisplayName = displayName;
                 try
                 {
-                    var json = JsonSerializer.Serialize(_credentials, new JsonSerializerOptions { WriteIndented = true });
-                    await File.WriteAllTextAsync(NamedPipeServer.GetCredentialsPath(), json);
-                    
-                    try { NamedPipeServer.EnsureDataAcl(NamedPipeServer.GetCredentialsPath()); } catch { }
+                    _credManager.SaveCredentials(_credentials);
 
-                    _logger.LogInformation("Updated device.json with new class display name '{Name}'", displayName);
-                    UpdateIpcClientSnapshot();
+                    _logger.LogInformation("Updated device_credentials.json with new class display name '{Name}'", displayName);
+                    UpdateIpcClientSnapshot(force: true);
                     // Notify local Client workbench UI to refresh partition caption
                     await _pipeServer.SendBindingStatusToClientAsync(
                         bound: true,
@@ -427,7 +438,10 @@ public partial class SignalRWorker : BackgroundService
             _logger.LogInformation("Received pairing mode request: classId={ClassId}, duration={Mins}", classId, durationMins);
             if (_credentials != null && classId == _credentials.ClassId)
             {
-                await _pipeServer.SendPairingModeToClientAsync(classId, durationMins);
+                // The client shows a pairing code with its life in seconds: the bound class's teacher pairing code.
+                var session = await ExecuteRequestPairingSessionAsync(PairingPurpose.AddTeacher);
+                if (session.State != PairingSessionState.Active) return;
+                await _pipeServer.SendPairingModeToClientAsync(session.Code, Math.Min(durationMins * 60, (int)(session.ExpiresAt - DateTimeOffset.UtcNow).TotalSeconds));
                 _logger.LogInformation("Forwarded pairing mode to client process.");
             }
         });
@@ -444,14 +458,12 @@ public partial class SignalRWorker : BackgroundService
                 _credentials.ClassDisplayName = null;
                 try
                 {
-                    var json = JsonSerializer.Serialize(_credentials, new JsonSerializerOptions { WriteIndented = true });
-                    await File.WriteAllTextAsync(NamedPipeServer.GetCredentialsPath(), json);
-                    try { NamedPipeServer.EnsureDataAcl(NamedPipeServer.GetCredentialsPath()); } catch { }
-                    _logger.LogInformation("[Binding] device.json updated: cleared ClassId/ClassDisplayName after server binding release");
+                    _credManager.SaveCredentials(_credentials);
+                    _logger.LogInformation("[Binding] device_credentials.json updated: cleared ClassId/ClassDisplayName after server binding release");
                 }
                 catch (Exception ex)
                 {
-                    _logger.LogWarning(ex, "[Binding] Failed to persist cleared binding to device.json");
+                    _logger.LogWarning(ex, "[Binding] Failed to persist cleared binding to device_credentials.json");
                 }
 
                 await _pipeServer.SendBindingStatusToClientAsync(bound: false);
@@ -482,13 +494,9 @@ public partial class SignalRWorker : BackgroundService
 
             try
             {
-                var json = JsonSerializer.Serialize(_credentials, new JsonSerializerOptions { WriteIndented = true });
-                await File.WriteAllTextAsync(NamedPipeServer.GetCredentialsPath(), json);
+                _credManager.SaveCredentials(_credentials);
                 UpdateIpcClientSnapshot();
-                var pathNow = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                _logger.LogInformation("[Binding] Saved new binding to: {Path}",
-                    System.IO.Path.Combine(pathNow, AlreLixPaths.CompanyName, AlreLixPaths.AppName, "device.json"));
-                try { NamedPipeServer.EnsureDataAcl(NamedPipeServer.GetCredentialsPath()); } catch { }
+                _logger.LogInformation("[Binding] Saved new binding to: {Path}", _credManager.CredentialsPath);
 
                 var safeClassId = classId;
                 ClassItem? foundClass = null;
@@ -531,8 +539,7 @@ public partial class SignalRWorker : BackgroundService
                     _credentials.ModifiedAtUtc = DateTimeOffset.UtcNow;
                     try
                     {
-                        var json2 = JsonSerializer.Serialize(_credentials, new JsonSerializerOptions { WriteIndented = true });
-                        await File.WriteAllTextAsync(NamedPipeServer.GetCredentialsPath(), json2);
+                        _credManager.SaveCredentials(_credentials);
                     }
                     catch { }
                 }
@@ -552,7 +559,7 @@ public partial class SignalRWorker : BackgroundService
             }
             catch (Exception ex)
             {
-                _logger.LogWarning(ex, "[Binding] Failed to persist reconnected binding to device.json");
+                _logger.LogWarning(ex, "[Binding] Failed to persist reconnected binding to device_credentials.json");
             }
         });
 
@@ -564,32 +571,16 @@ public partial class SignalRWorker : BackgroundService
 
         connection.On<GenerateSupportBundleCommand>("GenerateSupportBundle", command =>
         {
-            _logger.LogInformation("[SupportBundle] Received remote diagnostic request: {BundleId}", command.Id);
-            var bundlePath = AlreLix.Service.Diagnostics.SupportBundlePackager.CreateSupportBundle(command.Id);
-            _logger.LogInformation("[SupportBundle] Packaged diagnostics to local path: {BundlePath}", bundlePath);
+            _logger.LogInformation("[SupportBundle] Received remote diagnostic request: {BundleId}", command.SupportBundleId);
+            _supportBundleChannel.Writer.TryWrite(command);
         });
 
-        connection.On<StartDeviceUpdateCommand>("StartDeviceUpdate", async command =>
-        {
-            _logger.LogInformation(
-                "[DeviceUpdate] Received StartDeviceUpdate command {CommandId} for session {OtaSessionId}",
-                command.CommandId,
-                command.OtaSessionId);
-            var progress = await AlreLix.Service.DeviceUpdate.DeviceUpdateCoordinator.ProcessStartCommandAsync(command, _credentials);
-            if (_hubConnection?.State == HubConnectionState.Connected)
-            {
-                await _hubConnection.InvokeAsync("ReportDeviceUpdateProgress", progress);
-            }
-        });
+        connection.On<StartDeviceUpdateCommand>("StartDeviceUpdate", OnStartDeviceUpdateAsync);
 
         connection.On<AlreLix.Shared.Models.DeviceCommandDto>("ReceiveRemoteCommand", async cmd =>
         {
             _logger.LogInformation("[RemoteControl] Received remote command broadcast {CommandId} ({CommandType})", cmd.CommandId, cmd.CommandType);
-            if (_hubConnection?.State == HubConnectionState.Connected)
-            {
-                await _hubConnection.InvokeAsync("AcceptRemoteCommand", cmd.CommandId);
-            }
-            await _pipeServer.SendRemoteCommandToClientAsync(cmd);
+            await OnDeviceCommandAsync(cmd);
         });
 
         connection.On<AlreLix.Shared.Models.VideoCommandDto>("ReceiveVideoCommand", async cmd => await ProcessVideoCommandAsync(cmd));

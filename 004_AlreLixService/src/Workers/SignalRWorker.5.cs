@@ -1,9 +1,6 @@
 using Microsoft.AspNetCore.SignalR.Client;
 using AlreLix.Shared.Models;
 using AlreLix.Shared.Enums;
-using AlreLix.Shared.Json;
-using AlreLix.Shared.Constants;
-using AlreLix.Shared.Session;
 using AlreLix.Service.Ipc;
 using AlreLix.Service.Services;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -15,8 +12,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
-using AlreLix.Service.Services.SupportBundle;
-using AlreLix.Service.Services.Updates;
 using System.Security.Cryptography;
 using System.Runtime.Versioning;
 using AlreLix.Shared.Services;
@@ -123,7 +118,7 @@ public partial class SignalRWorker : BackgroundService
         // Reconnecting.
         _realtimeChannelState = (reason == "LocalCredentialsFileUpdated" || reason == "ServerSessionInvalidated" || reason.StartsWith("ServerSessionInvalidated", StringComparison.OrdinalIgnoreCase)) ? "UpdatingBinding" : "Reconnecting";
         _channelDetail = reason == "LocalCredentialsFileUpdated" ? "正在更新班级绑定凭据..." : "正在重新连接云端服务器...";
-        await PushClientStateSnapshotIfChangedAsync(fromSnapshotGet: false);
+        await PushClientStateSnapshotIfChangedAsync(force: false);
 
         if (_hubConnection != null)
         {
@@ -161,7 +156,7 @@ public partial class SignalRWorker : BackgroundService
             _logger.LogWarning("[Supervisor] Cannot connect: Credentials not found on disk and bootstrap unsuccessful.");
             _realtimeChannelState = "Disconnected";
             _channelDetail = "等待获取大屏凭据...";
-            await PushClientStateSnapshotIfChangedAsync(fromSnapshotGet: false);
+            await PushClientStateSnapshotIfChangedAsync(force: false);
             return;
         }
 
@@ -237,11 +232,13 @@ public partial class SignalRWorker : BackgroundService
                 _channelDetail = $"实时通道畅通 · 最近心跳: {DateTimeOffset.UtcNow.ToOffset(TimeSpan.FromHours(8)):HH:mm:ss}";
 
                 _logger.LogInformation("[Supervisor] SignalR session established and fully authenticated (READY) on attempt #{Attempt} for Device={DeviceId}!", attempt, _credentials.DeviceId);
-                await PushClientStateSnapshotIfChangedAsync(fromSnapshotGet: false);
+                await PushClientStateSnapshotIfChangedAsync(force: false);
 
                 // The outbox flush runs in the background; break ends the loop as soon as the
                 // session is ready.
                 ObserveBackgroundTask(FlushAckOutboxAsync(ct), "ReadyAckOutboxFlush");
+                // 2 s after the link is ready a health snapshot goes to health_status.json; .7's loop repeats it every 30 s.
+                ObserveBackgroundTask(Task.Run(async () => { await Task.Delay(2000, ct); await ExecuteSelfCheckSnapshotOnSchedule(); }), "InitialSelfCheckSnapshot");
                 break;
             }
             catch (Exception ex) when (!ct.IsCancellationRequested)
@@ -256,7 +253,7 @@ public partial class SignalRWorker : BackgroundService
                 _channelDetail = retryMsg;
 
                 _logger.LogWarning(ex, "[Supervisor] Connection attempt #{Attempt} failed: {Message}. Retrying in {Sec}s...", attempt, ex.Message, delaySec);
-                await PushClientStateSnapshotIfChangedAsync(fromSnapshotGet: false);
+                await PushClientStateSnapshotIfChangedAsync(force: false);
                 await Task.Delay(TimeSpan.FromSeconds(delaySec) + TimeSpan.FromMilliseconds(jitterMs), ct);
             }
         }
@@ -270,7 +267,7 @@ public partial class SignalRWorker : BackgroundService
     private async Task<PairingSessionDto> RunRequestPairingSessionForceRefreshNotifyWrapper(PairingPurpose purpose, bool forceRefresh) { var res = await ExecuteRequestPairingSessionAsync(purpose, forceRefresh); return res; }
     private async Task<ClientStateSnapshotDto> RunGetClientStateSnapshotNotifyWrapper() => await Task.FromResult(BuildClientStateSnapshot());
 
-    private void CredentialsFile_OnChanged(object sender, FileSystemEventArgs e)
+    private void OnCredentialsFileChanged(object sender, FileSystemEventArgs e)
     {
         // Each change cancels the pending one, so only the last event in a 1 s quiet window
         // triggers a rebind. A newer event also cancels a rebind still running under the older
@@ -307,13 +304,59 @@ public partial class SignalRWorker : BackgroundService
     /// <summary>
     /// Renames go through the same debounce as writes.
     /// </summary>
-    private void CredentialsFile_OnRenamed(object s, RenamedEventArgs e) => CredentialsFile_OnChanged(s, e);
+    private void OnCredentialsFileRenamed(object s, RenamedEventArgs e) => OnCredentialsFileChanged(s, e);
+
+    /// <summary>
+    /// The server dropped this device's session. A forced rebuild (shown as UpdatingBinding)
+    /// reloads the credentials, or bootstraps new ones, and reconnects.
+    /// </summary>
+    private async Task HandleDeviceSessionInvalidatedAsync(string reason)
+    {
+        try
+        {
+            await EnsureConnectedAsync($"ServerSessionInvalidated:{reason}", _stoppingCts?.Token ?? CancellationToken.None);
+        }
+        catch (OperationCanceledException) { }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "[DeviceAuth] Rebuild after session invalidation failed.");
+        }
+    }
+
+    /// <summary>
+    /// Reads the server clock from GET /api/device/ping ({"serverUtc": ...}) and records it for the
+    /// clock trust check. Never throws.
+    /// </summary>
+    private async Task ProbeAndSyncTimeToServerAsync()
+    {
+        try
+        {
+            using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+            var creds = _credentials;
+            if (creds != null)
+            {
+                client.DefaultRequestHeaders.Add("X-Device-Id", creds.DeviceId);
+                client.DefaultRequestHeaders.Add("X-Device-Token", creds.DeviceToken);
+            }
+            using var response = await client.GetAsync($"{_serverBaseUrl}/api/device/ping");
+            if (!response.IsSuccessStatusCode) return;
+            using var doc = JsonDocument.Parse(await response.Content.ReadAsStringAsync());
+            if (doc.RootElement.TryGetProperty("serverUtc", out var serverUtcProp) && serverUtcProp.TryGetDateTimeOffset(out var serverUtc))
+            {
+                _clockTrustEvaluator?.RecordServerTime(serverUtc);
+            }
+        }
+        catch (Exception ex)
+        {
+            _logger.LogDebug(ex, "[TimeSync] Server time probe failed.");
+        }
+    }
 
     private async Task ExecuteSelfCheckSnapshotOnSchedule()
     {
         try
         {
-            await ExecuteSelfCheckAsync();
+            await RunHealthCheckAsync();
         }
         catch (Exception ex)
         {

@@ -4,11 +4,9 @@ using Microsoft.Extensions.Logging;
 using System;
 using AlreLix.Service.Services;
 using AlreLix.Shared.Models;
-using AlreLix.Shared.Constants;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
-using AlreLix.Service.Updates;
 using Microsoft.Extensions.Configuration;
 using System.Management;
 using System.Security.Cryptography;
@@ -27,7 +25,7 @@ namespace AlreLix.Service.Workers
 
         private async Task OnDeviceCommandAsync(DeviceCommandDto cmd)
         {
-            await ProcessRemoteCommandAsync(cmd);
+            await HandleRemoteCommandAsync(cmd);
         }
 
         private async Task OnVideoCommandAsync(VideoCommandDto cmd)

@@ -2,16 +2,13 @@ using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using AlreLix.Shared.Models;
-using AlreLix.Shared.Interfaces;
 using AlreLix.Service.Services;
-using AlreLix.Service.Utilities;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.IO.Pipes;
 using Microsoft.Extensions.Options;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
-using AlreLix.Shared.Protocol;
 using Microsoft.Win32;
 using System.Runtime.Versioning;
 
@@ -125,6 +122,13 @@ public partial class SignalRWorker : BackgroundService
 
         await TryRefreshDevicePassportAsync(stoppingToken);
         await EnsureConnectedAsync("InitialServiceStart", stoppingToken);
+
+        // Every 30 s, connected or not, the health check is written to health_status.json.
+        ObserveBackgroundTask(Task.Run(async () =>
+        {
+            using var snapshotTimer = new PeriodicTimer(TimeSpan.FromSeconds(30));
+            while (await snapshotTimer.WaitForNextTickAsync(stoppingToken)) await ExecuteSelfCheckSnapshotOnSchedule();
+        }), "PeriodicSelfCheckSnapshot");
 
         // Watchdog Timers
         DateTimeOffset lastTimeSyncCheck = DateTimeOffset.MinValue;
@@ -242,6 +246,7 @@ public partial class SignalRWorker : BackgroundService
                     _currentLicenseStatus.CanReceiveEmergencyNotifications = true;
                     _currentLicenseStatus.Message = "系统时间异常，授权状态暂时无法可信验证。请开启 Windows「自动设置时间」并完成联网校时。";
                     await _pipeServer.SendLicenseStatusToClientAsync(_currentLicenseStatus);
+                    await PushClientStateSnapshotIfChangedAsync(force: false);
                 }
             }
 

@@ -1,14 +1,9 @@
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
-using AlreLix.Service.Configuration;
 using AlreLix.Service.Services;
-using AlreLix.Service.Security;
-using AlreLix.Service.Models;
 using AlreLix.Shared.Models;
-using AlreLix.Shared.Constants;
 using AlreLix.Shared.Enums;
-using AlreLix.Shared.Operations;
 using AlreLix.Shared.Services;
 using System.Diagnostics;
 
@@ -16,6 +11,9 @@ namespace AlreLix.Service.Workers;
 
 public partial class SignalRWorker : BackgroundService
 {
+    [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+    private static extern uint WTSGetActiveConsoleSessionId();
+
     private async Task ForwardCommandResultToServerAsync(DeviceCommandResultDto result)
     {
         // When disconnected, the result is not queued or retried, only logged.
@@ -138,7 +136,7 @@ public partial class SignalRWorker : BackgroundService
         var claimResult = _commandDeduplicator.TryDurablyClaim(cmd.CommandId);
         // Fail-closed: if the ledger cannot be read or written, the command is not run, because a
         // repeat could no longer be detected.
-        if (claimResult == CommandClaimResult.DeniedStorageError)
+        if (claimResult == CommandClaimResult.StorageError)
         {
             _logger.LogError(
                 "Rejecting remote command {CommandId} ({CommandType}): Durable ledger storage failure or corrupted ledger file (fail-closed).",
@@ -223,7 +221,7 @@ public partial class SignalRWorker : BackgroundService
                         // client authorized.
                         _pipeServer.InvalidateAuthorization();
                         var authNonce = Guid.NewGuid().ToString("N");
-                        var (started, pid, sessionId, launchCtx) = Services.SessionLauncher.LaunchProcessInActiveUserSession(clientPath, authNonce, _logger);
+                        var (started, pid, sessionId, launchCtx) = Services.SessionLauncher.LaunchProcessInUserSession(clientPath, WTSGetActiveConsoleSessionId(), authNonce, ClientLaunchIntent.BackgroundRecovery, _logger);
                         if (started)
                         {
                             _pipeServer.SetAuthorizedClient(launchCtx, pid, sessionId);
@@ -283,19 +281,19 @@ public partial class SignalRWorker : BackgroundService
                     }
                     // Two separate checks run here. The detailed result is kept for the bundle
                     // collector, and the health report goes to the server.
-                    var selfCheckResult = await ExecuteComprehensiveSelfCheckAsync(selfCheckRequest);
+                    var selfCheckResult = await RunSelfCheckAsync(selfCheckRequest);
                     _bundleCollector.SetLatestSelfCheck(selfCheckResult);
 
-                    var healthReport = await ExecuteSelfCheckAsync();
+                    var healthReport = await RunHealthCheckAsync();
                     await ForwardHealthReportAsync(healthReport);
 
                     resultMessage = $"Self-check completed: overall={selfCheckResult.OverallStatus}, checks={selfCheckResult.Checks.Count}";
-                    status = selfCheckResult.OverallStatus == AlreLix.Shared.Models.SelfCheckStatus.Failed 
+                    status = selfCheckResult.OverallStatus == AlreLix.Shared.Models.SelfCheckStatus.Fail 
                              ? "Failed" 
                              : "Succeeded";
                     // Only an overall Failed gives code 1. Any other overall status counts as
                     // success with code 0.
-                    resultCode = selfCheckResult.OverallStatus == AlreLix.Shared.Models.SelfCheckStatus.Failed ? 1 : 0;
+                    resultCode = selfCheckResult.OverallStatus == AlreLix.Shared.Models.SelfCheckStatus.Fail ? 1 : 0;
                     _logger.LogInformation("Responded to remote SelfCheck: {Message}", resultMessage);
                     break;
 

@@ -20,14 +20,14 @@ public partial class SignalRWorker : BackgroundService
     private readonly ClientNotificationBuffer _clientNotificationBuffer = new();
     private readonly Services.LocalNotificationSpool _localNotificationSpool;
     /// <summary>
-    /// Keeps up to 1000 command entries with no time expiry, and persists them under
-    /// CommonApplicationData.
+    /// Keeps up to 1000 command entries, each for the default 1 hour window (null), and persists
+    /// them under CommonApplicationData.
     /// </summary>
     private readonly DeviceCommandDeduplicator _commandDeduplicator = 
         new DeviceCommandDeduplicator(
-            ttl: null, 
-            maxEntries: 1000, 
-            stateFilePath: Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "AlreLix", "command_ledger.json"));
+            slidingWindow: null, 
+            maxCapacity: 1000, 
+            ledgerFilePath: Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "AlreLix", "command_ledger.json"));
     internal AlreLix.Service.Services.BoundedNotificationIdTracker ProcessedNotificationIds => _processedNotificationIds;
     internal AlreLix.Service.Services.NotificationAckOutbox AckOutbox => _ackOutbox;
     internal AlreLix.Service.Services.PendingClientCancellationStore PendingClientCancellationStore => _pendingClientCancellationStore;
@@ -156,7 +156,7 @@ public partial class SignalRWorker : BackgroundService
     /// Remembers up to 10,000 notification ids, each for 7 days.
     /// </summary>
     private readonly Services.BoundedNotificationIdTracker _processedNotificationIds = 
-        new Services.BoundedNotificationIdTracker(maxCapacity: 10_000, ttl: TimeSpan.FromDays(7));
+        new Services.BoundedNotificationIdTracker(maxCapacity: 10_000, retentionPeriod: TimeSpan.FromDays(7));
     private readonly Services.NotificationAckOutbox _ackOutbox;
     private readonly Services.PendingClientCancellationStore _pendingClientCancellationStore;
     private readonly SemaphoreSlim _ackFlushGate = new(1, 1);
