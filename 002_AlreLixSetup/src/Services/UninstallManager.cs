@@ -50,18 +50,18 @@ public class UninstallManager
     }
 
     /// <summary>
-    /// Starts PowerShell without waiting on it. Once this uninstaller process has exited it removes
-    /// the tree quietly, and files still held open at that moment are left behind with nothing reported.
+    /// Starts cmd without waiting on it. After 2 seconds it removes the tree quietly, and files
+    /// still held open at that moment are left behind with nothing reported.
     /// </summary>
     private static void ScheduleDirectoryDeletion(string dirPath)
     {
         try
         {
-            // 等待卸载程序自身退出后进行延迟强制删除
-            string cmdArgs = $"-NoProfile -Command \"Wait-Process -Id {Environment.ProcessId} -ErrorAction SilentlyContinue; Remove-Item -LiteralPath '{dirPath.Replace("'", "''")}' -Recurse -Force -ErrorAction SilentlyContinue\"";
+            // 使用系统 cmd 命令进行延迟强制删除
+            string cmdArgs = $"/c timeout /t 2 /nobreak > NUL & rmdir /s /q \"{dirPath}\"";
             var psi = new ProcessStartInfo
             {
-                FileName = "powershell.exe",
+                FileName = "cmd.exe",
                 Arguments = cmdArgs,
                 CreateNoWindow = true,
                 UseShellExecute = false
