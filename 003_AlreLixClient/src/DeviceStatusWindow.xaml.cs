@@ -225,8 +225,8 @@ public partial class DeviceStatusWindow : Window
         if (_ipcClient == null) return;
         try
         {
-            // 分流会话物理语义（Binding 绑定退出 / Recovery 换机重配）
-            PairingPurpose purpose = _viewModel.Page == ClientPage.Pairing ? PairingPurpose.Binding : PairingPurpose.Recovery;
+            // 与各页刷新按钮同一用途（FirstActivation 首次绑定 / AddTeacher 添加任课教师），服务端按用途复用会话
+            PairingPurpose purpose = _viewModel.Page == ClientPage.Pairing ? PairingPurpose.FirstActivation : PairingPurpose.AddTeacher;
             var session = await _ipcClient.RequestPairingSessionAsync(purpose, forceRefresh);
             if (session != null)
             {

@@ -31,6 +31,8 @@ namespace AlreLix.Client
         private long _voiceGeneration = -1;
 
         public long VoiceGeneration => _voiceGeneration;
+        /// <summary>The notice shown, so a withdrawal can find its window.</summary>
+        public NotificationDto Notification => _notification;
 
         [DllImport("user32.dll", SetLastError = true)]
         private static extern bool SetWindowPos(IntPtr hWnd, IntPtr hWndInsertAfter, int X, int Y, int cx, int cy, uint uFlags);

@@ -69,8 +69,7 @@ public class IpcClient
                     var reader = new StreamReader(_pipeStream, Encoding.UTF8);
 
                     // Send Hello
-                    var hello = new { Type = "hello", Client = "AlreLix.Client", Version = 2, Token = _ipcToken ?? string.Empty };
-                    var helloJson = JsonSerializer.Serialize(hello);
+                    var helloJson = BuildHello(_ipcToken);
                     await _writer.WriteLineAsync(helloJson);
                     await _writer.FlushAsync();
                     SetConnectionState(IpcConnectionState.Connected);
@@ -111,6 +110,10 @@ public class IpcClient
             }
         }, cancellationToken);
     }
+
+    /// <summary>The service reads these lower-case keys case-sensitively and rejects an empty token.</summary>
+    internal static string BuildHello(string? token) =>
+        JsonSerializer.Serialize(new { type = "hello", client = "AlreLix.Client", protocolVersion = 2, token = token ?? string.Empty });
 
     private void Log(string msg)
     {
@@ -162,15 +165,45 @@ public class IpcClient
                 return;
             }
 
+            // The status window shows the class name from the snapshot, so a rename pulls a fresh one.
+            if (msg.Type == IpcCommandType.ClassDisplayNameChanged || msg.Type == IpcCommandType.BindingStatusChanged)
+            {
+                _ = GetClientStateAsync().ContinueWith(t => { if (t.Result != null) OnClientStateChanged?.Invoke(t.Result); }, TaskContinuationOptions.OnlyOnRanToCompletion);
+                return;
+            }
+
+            // Only a status that restricts the device opens the reminder; the window words each one.
+            if (msg.Type == IpcCommandType.UpdateLicenseStatus && !string.IsNullOrEmpty(msg.PayloadJson))
+            {
+                var status = JsonSerializer.Deserialize<DeviceLicenseStatusDto>(msg.PayloadJson);
+                if (status is { Status: "Expired" or "OfflineRestricted" or "TimeUntrusted" }) _dispatcher.Invoke(() => new LicenseReminderWindow(status).Show());
+                return;
+            }
+
+            // The service resends a withdrawal on every reconnect until it gets Cancelled back, so
+            // the ack goes out whether or not the notice is still on screen.
+            if (msg.Type == IpcCommandType.CloseNotification && !string.IsNullOrEmpty(msg.PayloadJson))
+            {
+                string? classId = null;
+                _dispatcher.Invoke(() =>
+                {
+                    if (_currentWindow?.Notification.Id != msg.PayloadJson) return;
+                    classId = _currentWindow.Notification.ClassId;
+                    _currentWindow.Close();
+                });
+                SendAck(msg.PayloadJson, classId, AlreLix.Shared.Enums.AckStatus.Cancelled);
+                return;
+            }
+
             if (msg.Type == IpcCommandType.Ping)
             {
-                SendPong();
+                SendPong(msg.PayloadJson);
                 return;
             }
 
             if (msg.Type == IpcCommandType.CheckTts)
             {
-                CheckTtsAndReply();
+                CheckTtsAndReply(msg.CorrelationId);
                 return;
             }
 
@@ -197,11 +230,13 @@ public class IpcClient
                         {
                             SendAck(dto.Id, dto.ClassId, status);
                         });
+                        var window = _currentWindow;
+                        window.ContentRendered += (s, e) => SendVisualReceipt(dto.Id, SimpleVisualReceipt.Capture(window));
                         _currentWindow.Show();
                         _currentWindow.Activate();
 
                         // The Displayed receipt is sent only after Show, so it follows a real
-                        // display. Read or AutoClosed come later through the callback.
+                        // display. Acknowledged or CountdownExpired come later through the callback.
                         SendAck(dto.Id, dto.ClassId, AlreLix.Shared.Enums.AckStatus.Displayed);
                     });
                 }
@@ -213,7 +248,7 @@ public class IpcClient
         }
     }
 
-    private void CheckTtsAndReply()
+    private void CheckTtsAndReply(string? correlationId)
     {
         try
         {
@@ -233,6 +268,7 @@ public class IpcClient
             var ipcMsg = new IpcMessage
             {
                 Type = IpcCommandType.TtsCheckResult,
+                CorrelationId = correlationId,
                 PayloadJson = JsonSerializer.Serialize(ttsResult)
             };
 
@@ -259,6 +295,7 @@ public class IpcClient
             var ipcMsg = new IpcMessage
             {
                 Type = IpcCommandType.TtsCheckResult,
+                CorrelationId = correlationId,
                 PayloadJson = JsonSerializer.Serialize(ttsResult)
             };
 
@@ -270,7 +307,8 @@ public class IpcClient
         }
     }
 
-    private void SendPong()
+    /// <summary>The payload is the ping's nonce, echoed so the service's watchdog can match it.</summary>
+    private void SendPong(string? nonce)
     {
         try
         {
@@ -281,7 +319,7 @@ public class IpcClient
                     var pong = new IpcMessage
                     {
                         Type = IpcCommandType.Pong,
-                        PayloadJson = DateTimeOffset.UtcNow.ToString("O")
+                        PayloadJson = nonce
                     };
                     // Pong and ack writes rely on AutoFlush set on the writer when it is created.
                     _writer.WriteLine(JsonSerializer.Serialize(pong));
@@ -304,7 +342,7 @@ public class IpcClient
                     var ack = new AckReceiptDto
                     {
                         MessageId = msgId,
-                        ClassId = classId,
+                        ClassId = classId ?? string.Empty,
                         Status = status,
                         Timestamp = DateTimeOffset.UtcNow
                     };
@@ -315,6 +353,25 @@ public class IpcClient
                     };
                     _writer.WriteLine(JsonSerializer.Serialize(msg));
                 }
+            }
+        }
+        catch { }
+    }
+
+    /// <summary>The capture is null when rendering failed; then nothing is sent.</summary>
+    private void SendVisualReceipt(string notificationId, byte[]? jpegBytes)
+    {
+        if (jpegBytes == null) return;
+        var msg = new IpcMessage
+        {
+            Type = IpcCommandType.ReceiveVisualReceipt,
+            PayloadJson = JsonSerializer.Serialize(new VisualReceiptIpcDto { NotificationId = notificationId, JpegBytes = jpegBytes })
+        };
+        try
+        {
+            lock (_pipeLock)
+            {
+                if (_writer != null && _pipeStream != null && _pipeStream.IsConnected) _writer.WriteLine(JsonSerializer.Serialize(msg));
             }
         }
         catch { }
@@ -373,13 +430,16 @@ public class IpcClient
         return string.IsNullOrEmpty(reply?.PayloadJson) ? null : JsonSerializer.Deserialize<ClientStateSnapshotDto>(reply.PayloadJson);
     }
 
-    /// <summary>The service reads lower-case keys and the purpose by name.</summary>
     public async Task<PairingSessionDto?> RequestPairingSessionAsync(PairingPurpose purpose, bool forceRefresh)
     {
-        var payload = JsonSerializer.Serialize(new { purpose = purpose.ToString(), forceRefresh });
+        var payload = BuildPairingSessionRequest(purpose, forceRefresh);
         var reply = await RequestAsync(IpcCommandType.RequestPairingSession, payload, PairingReplyTimeout).ConfigureAwait(false);
         return string.IsNullOrEmpty(reply?.PayloadJson) ? null : JsonSerializer.Deserialize<PairingSessionDto>(reply.PayloadJson);
     }
+
+    /// <summary>The service reads lower-case keys and the purpose by name.</summary>
+    internal static string BuildPairingSessionRequest(PairingPurpose purpose, bool forceRefresh) =>
+        JsonSerializer.Serialize(new { purpose = purpose.ToString(), forceRefresh });
 
     /// <summary>Called on the UI thread: confirms the notice on screen as its button would.</summary>
     public void AcknowledgeCurrentWindow()

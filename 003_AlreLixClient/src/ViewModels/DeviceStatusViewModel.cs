@@ -27,6 +27,7 @@ public sealed class DeviceStatusViewModel : INotifyPropertyChanged
     private string _statusMessage = string.Empty;
     private string _serviceStatusText = "○ 后台服务未连接";
     private string _cloudStatusText = string.Empty;
+    private string _restrictionText = string.Empty;
 
     public event PropertyChangedEventHandler? PropertyChanged;
 
@@ -46,6 +47,8 @@ public sealed class DeviceStatusViewModel : INotifyPropertyChanged
     public string StatusMessage { get => _statusMessage; private set => Set(ref _statusMessage, value); }
     public string ServiceStatusText { get => _serviceStatusText; private set => Set(ref _serviceStatusText, value); }
     public string CloudStatusText { get => _cloudStatusText; private set => Set(ref _cloudStatusText, value); }
+    /// <summary>The restriction banner of the running page; empty when the licence restricts nothing.</summary>
+    public string RestrictionText { get => _restrictionText; private set => Set(ref _restrictionText, value); }
 
     public void ApplySnapshot(ClientStateSnapshotDto snapshot)
     {
@@ -53,6 +56,14 @@ public sealed class DeviceStatusViewModel : INotifyPropertyChanged
         string cloud = snapshot.CloudConnected ? "● 云端在线"
             : snapshot.RealtimeChannelState == "Reconnecting" ? "云端连接恢复中" : "○ 云端离线";
         CloudStatusText = string.IsNullOrEmpty(snapshot.ClassDisplayName) ? cloud : $"{snapshot.ClassDisplayName} · {cloud}";
+        // The service names the restriction in LicenseStatus.
+        RestrictionText = snapshot.LicenseStatus switch
+        {
+            "Expired" => "授权已到期 · 普通通知接收已暂停",
+            "OfflineRestricted" => "离线宽限已结束 · 普通通知接收已暂停",
+            "TimeUntrusted" => "系统时间状态校验中 · 后台正在同步",
+            _ => string.Empty
+        };
     }
 
     /// <param name="isManualRefresh">True when the user asked for the code; the result is then announced.</param>

@@ -16,6 +16,8 @@ namespace AlreLix.Client.Views
         public FirstPairingView()
         {
             InitializeComponent();
+            // 教师注册入口二维码（与 UnboundDeviceView 同一固定地址）
+            RegisterQrImage.Source = QrCodeImageService.GenerateQrBitmap(UnboundDeviceView.RegisterUrl, 20);
         }
 
         public void Initialize(IpcClient? ipcClient)

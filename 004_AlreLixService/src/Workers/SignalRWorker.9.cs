@@ -291,7 +291,7 @@ public partial class SignalRWorker : BackgroundService
                     status = selfCheckResult.OverallStatus == AlreLix.Shared.Models.SelfCheckStatus.Fail 
                              ? "Failed" 
                              : "Succeeded";
-                    // Only an overall Failed gives code 1. Any other overall status counts as
+                    // Only an overall Fail gives code 1. Any other overall status counts as
                     // success with code 0.
                     resultCode = selfCheckResult.OverallStatus == AlreLix.Shared.Models.SelfCheckStatus.Fail ? 1 : 0;
                     _logger.LogInformation("Responded to remote SelfCheck: {Message}", resultMessage);
