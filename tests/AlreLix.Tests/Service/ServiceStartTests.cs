@@ -19,7 +19,7 @@ public class ServiceStartTests
         await using var host = await ServiceHost.StartAsync();
         var creds = await host.ActivateAsync();
         var leasePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "AlreLix", "license_lease.json");
-        File.Delete(leasePath);
+        var started = DateTime.UtcNow.AddSeconds(-1);
 
         await host.StartServiceAsync();
         await ServiceHost.WaitUntilAsync(async () => (await HeartbeatsAsync(host)).Count >= 3);
@@ -30,6 +30,7 @@ public class ServiceStartTests
         var times = beats.Select(b => b.GetProperty("time").GetDateTimeOffset()).ToList();
         Assert.InRange((times[2] - times[1]).TotalSeconds, 0.9, 5);
         Assert.Empty(await host.RecordAsync("POST /api/device/bootstrap"));
+        Assert.True(File.GetLastWriteTimeUtc(leasePath) > started);
         using var lease = JsonDocument.Parse(File.ReadAllText(leasePath));
         Assert.Equal("Expired", lease.RootElement.GetProperty("Status").GetString());
         Assert.False(lease.RootElement.GetProperty("CanReceiveNormalNotifications").GetBoolean());
