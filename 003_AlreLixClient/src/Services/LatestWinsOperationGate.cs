@@ -36,18 +36,22 @@ public sealed class LatestWinsOperationGate
         lock (_lock) return generation == _generation;
     }
 
+    /// <summary>
+    /// The current lease's source is kept, so CancelCurrent still reaches work that outlives the
+    /// lease (AudioTtsService's SAPI worker); the next Acquire cancels it.
+    /// </summary>
     internal void Release(CancellationTokenSource cts)
     {
         lock (_lock)
         {
-            if (ReferenceEquals(_currentCts, cts)) _currentCts = null;
+            if (ReferenceEquals(_currentCts, cts)) return;
         }
         cts.Dispose();
     }
 }
 
 /// <summary>
-/// One generation of a LatestWinsOperationGate. Dispose releases its token source.
+/// One generation of a LatestWinsOperationGate. Dispose releases its token source unless it is still the current one.
 /// </summary>
 public sealed class OperationLease : IDisposable
 {
