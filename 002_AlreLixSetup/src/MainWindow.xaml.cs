@@ -53,6 +53,12 @@ namespace AlreLix.Setup
                 ChkUseExisting.IsChecked = true;
                 BtnAction.Content = "升级/修复已有安装";
                 TxtActivationCode.IsEnabled = false;
+                // 升级沿用已安装服务的云端地址, 除非操作员另行填写
+                var installedServerUrl = _deploymentService.ReadInstalledServerUrl();
+                if (!string.IsNullOrWhiteSpace(installedServerUrl))
+                {
+                    TxtServerUrl.Text = installedServerUrl;
+                }
             }
         }
 
@@ -63,9 +69,10 @@ namespace AlreLix.Setup
         {
             // The box uppercases input already; ToUpperInvariant here only affects the comparison.
             // A dash is added once the fourth character arrives, e.g. "H8K4" becomes "H8K4-".
-            // Only typing adds it, so deleting back past the dash leaves it deleted.
+            // Deleting back past the dash leaves four characters with no dash, so the dash is
+            // added again.
             var text = TxtActivationCode.Text.ToUpperInvariant();
-            if (text.Length == 4 && !text.Contains("-") && e.Changes.Any(c => c.AddedLength > 0))
+            if (text.Length == 4 && !text.Contains("-"))
             {
                 TxtActivationCode.Text = text + "-";
                 TxtActivationCode.CaretIndex = TxtActivationCode.Text.Length;

@@ -93,6 +93,24 @@ public class DeploymentService
         return null;
     }
 
+    /// <summary>
+    /// The AlreLix:ServerUrl of the installed Service\appsettings.json. A missing or unreadable
+    /// file yields null.
+    /// </summary>
+    public string? ReadInstalledServerUrl()
+    {
+        try
+        {
+            var settingsPath = Path.Combine(ServiceDir, "appsettings.json");
+            if (File.Exists(settingsPath))
+            {
+                return JsonNode.Parse(File.ReadAllText(settingsPath))?["AlreLix"]?["ServerUrl"]?.GetValue<string>();
+            }
+        }
+        catch { }
+        return null;
+    }
+
     public void SaveDeviceCredentials(DeviceActivationResultDto activationResult, string serverUrl)
     {
         Directory.CreateDirectory(DataDir);

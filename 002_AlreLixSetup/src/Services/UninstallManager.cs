@@ -50,15 +50,15 @@ public class UninstallManager
     }
 
     /// <summary>
-    /// Starts cmd without waiting on it. After 2 seconds it removes the tree quietly, and files
-    /// still held open at that moment are left behind with nothing reported.
+    /// Starts cmd without waiting on it. Once this uninstaller process has exited, and its
+    /// Uninstall.exe is no longer locked, it removes the tree quietly.
     /// </summary>
     private static void ScheduleDirectoryDeletion(string dirPath)
     {
         try
         {
-            // 使用系统 cmd 命令进行延迟强制删除
-            string cmdArgs = $"/c timeout /t 2 /nobreak > NUL & rmdir /s /q \"{dirPath}\"";
+            // 等待卸载程序自身退出后, 使用系统 cmd 命令强制删除
+            string cmdArgs = $"/c powershell -NoProfile -Command \"Wait-Process -Id {Environment.ProcessId} -ErrorAction SilentlyContinue\" & rmdir /s /q \"{dirPath}\"";
             var psi = new ProcessStartInfo
             {
                 FileName = "cmd.exe",

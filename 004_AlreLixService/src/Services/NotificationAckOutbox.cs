@@ -6,13 +6,10 @@ namespace AlreLix.Service.Services;
 /// <summary>
 /// Durable outbox of acks waiting for the server. An ack is persisted before it is sent and
 /// leaves only when the sender reports success, so a restart or a dropped hub cannot lose it.
-/// One entry is kept per message id and status; an entry older than <see cref="Retention"/> is
-/// dropped unsent. Backed by a JSON file written atomically.
+/// One entry is kept per message id and status. Backed by a JSON file written atomically.
 /// </summary>
 public sealed class NotificationAckOutbox
 {
-    public static readonly TimeSpan Retention = TimeSpan.FromDays(7);
-
     private readonly string _filePath;
     private readonly Action<string>? _log;
     private readonly SemaphoreSlim _lock = new(1, 1);
@@ -21,7 +18,6 @@ public sealed class NotificationAckOutbox
     private sealed class Entry
     {
         public AckReceiptDto Ack { get; set; } = new();
-        public DateTimeOffset ExpiresAtUtc { get; set; }
     }
 
     public NotificationAckOutbox(string filePath, Action<string>? log = null)
@@ -65,7 +61,7 @@ public sealed class NotificationAckOutbox
         try
         {
             var working = _entries.Where(e => !SameKey(e.Ack, ack)).ToList();
-            working.Add(new Entry { Ack = ack, ExpiresAtUtc = DateTimeOffset.UtcNow + Retention });
+            working.Add(new Entry { Ack = ack });
             return TryCommit(working);
         }
         finally { _lock.Release(); }
@@ -73,7 +69,7 @@ public sealed class NotificationAckOutbox
 
     /// <summary>
     /// Offers every pending ack to <paramref name="send"/> in enqueue order; an ack stays when
-    /// send returns false or throws. Sent and expired entries are removed in one write.
+    /// send returns false or throws. Sent entries are removed in one write.
     /// </summary>
     public async Task FlushAsync(Func<AckReceiptDto, CancellationToken, Task<bool>> send, CancellationToken ct)
     {
@@ -82,16 +78,9 @@ public sealed class NotificationAckOutbox
         try { snapshot = _entries.ToList(); }
         finally { _lock.Release(); }
 
-        var now = DateTimeOffset.UtcNow;
         var done = new HashSet<Entry>();
         foreach (var entry in snapshot)
         {
-            if (entry.ExpiresAtUtc <= now)
-            {
-                _log?.Invoke($"[NotificationAckOutbox] Dropping expired ack {entry.Ack.MessageId} ({entry.Ack.Status}).");
-                done.Add(entry);
-                continue;
-            }
             if (ct.IsCancellationRequested) break;
             try
             {
