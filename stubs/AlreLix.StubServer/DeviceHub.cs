@@ -27,7 +27,9 @@ public sealed class DeviceHub : Hub
         return base.OnDisconnectedAsync(exception);
     }
 
-    public Task SendHeartbeatWithReport(JsonElement heartbeat) => Record(nameof(SendHeartbeatWithReport), heartbeat);
+    public Task SendHeartbeatWithReport(JsonElement heartbeat) => Interlocked.Decrement(ref _state.HeartbeatsToRefuse) >= 0
+        ? throw new HubException("Heartbeat refused (Stub:RefuseHeartbeats)")
+        : Record(nameof(SendHeartbeatWithReport), heartbeat);
 
     public Task SendHeartbeat(JsonElement classId) => Record(nameof(SendHeartbeat), classId);
 

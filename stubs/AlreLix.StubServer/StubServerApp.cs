@@ -1,7 +1,8 @@
 // Stand-in for the school's cloud server: the HTTP API the service and Setup call, the device hub, and the
 // operator endpoints (/stub/...) a test or a person with curl uses to drive devices and read what they sent.
 // Settings: Stub:ActivationCodes (comma separated), Stub:TenantId, Stub:ClassId, Stub:ClassDisplayName,
-// Stub:PairingTtlSeconds, Stub:Devices (devices it already knows, id:token,...). It binds only where --urls
+// Stub:PairingTtlSeconds, Stub:Devices (devices it already knows, id:token,...), Stub:RefuseHeartbeats (how many
+// heartbeats, from the first, it answers with a hub error). It binds only where --urls
 // says. The licence answer always refuses.
 using System.IO.Compression;
 using System.Text.Json;
@@ -38,6 +39,7 @@ public static class StubServerApp
 
         var app = builder.Build();
         var state = app.Services.GetRequiredService<StubState>();
+        state.HeartbeatsToRefuse = int.TryParse(config["Stub:RefuseHeartbeats"], out var refuse) ? refuse : 0;
         // Devices a restarted server still knows (a real server keeps them): Stub:Devices=id:token,id:token.
         foreach (var pair in (config["Stub:Devices"] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {

@@ -35,6 +35,9 @@ public sealed class StubState
 
     public ConcurrentDictionary<string, byte[]> UpdatePackages { get; } = new();
 
+    /// <summary>Stub:RefuseHeartbeats: how many more SendHeartbeatWithReport calls are answered with a hub error.</summary>
+    public int HeartbeatsToRefuse;
+
     public IReadOnlyCollection<StubDevice> Devices => _devices.Values.ToList();
 
     public StubDevice Issue(string tenantId, string source, string? hardwareHash = null, string? installationId = null, string? hostname = null, string? deviceId = null, string? deviceToken = null)

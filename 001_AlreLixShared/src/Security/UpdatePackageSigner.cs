@@ -10,7 +10,7 @@ namespace AlreLix.Shared.Security;
 public static class UpdatePackageSigner
 {
     /// <summary>
-    /// 默认（测试）公钥；其私钥不在仓库中。正式部署通过配置 AlreLix:UpdatePublicKey 覆盖。
+    /// 测试公钥；其私钥不在仓库中。服务只认配置 AlreLix:UpdatePublicKey，未配置时不接受任何更新包。
     /// </summary>
     public const string DefaultTestPublicKeyBase64 =
         "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE2SCKHH5X6e2cUAmGUyyx7uY694ewyy3n2SNpsVZ4Xp2Fb0uj8+RF2TY6y5QkwVy5lkiINl3gZdOel5VktCFuBQ==";

@@ -277,7 +277,8 @@ public sealed class SupportBundleCollector : ISupportBundleCollector
     {
         // TrimEnd keeps a base URL ending in "/" from producing a double slash before "api".
         var url = $"{serverBaseUrl.TrimEnd('/')}/api/device/support-bundles/{supportBundleId}/upload";
-        var client = customHttpClient ?? new HttpClient();
+        using var ownedClient = customHttpClient == null ? new HttpClient() : null;
+        var client = customHttpClient ?? ownedClient!;
 
         using var content = new StreamContent(File.OpenRead(zipFilePath));
         content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/zip");
@@ -294,7 +295,7 @@ public sealed class SupportBundleCollector : ISupportBundleCollector
 
         // Exceptions from opening the file or sending the request reach the caller. Only a
         // non-success status returns false.
-        var response = await client.SendAsync(request, ct);
+        using var response = await client.SendAsync(request, ct);
 
         if (response.IsSuccessStatusCode)
         {
@@ -312,7 +313,8 @@ public sealed class SupportBundleCollector : ISupportBundleCollector
     public async Task ReportFailureAsync(string serverBaseUrl, string supportBundleId, string deviceId, string deviceToken, string errorCode, HttpClient? customHttpClient = null, CancellationToken ct = default)
     {
         var url = $"{serverBaseUrl.TrimEnd('/')}/api/device/support-bundles/{supportBundleId}/failed";
-        var client = customHttpClient ?? new HttpClient();
+        using var ownedClient = customHttpClient == null ? new HttpClient() : null;
+        var client = customHttpClient ?? ownedClient!;
 
         var failureDto = new SupportBundleFailureReportDto
         {
@@ -331,7 +333,7 @@ public sealed class SupportBundleCollector : ISupportBundleCollector
         // status, including errors, is logged as information.
         try
         {
-            var response = await client.SendAsync(request, ct);
+            using var response = await client.SendAsync(request, ct);
             _logger.LogInformation("Reported support bundle {BundleId} failure to server. Status: {Status}", supportBundleId, response.StatusCode);
         }
         catch (Exception ex)

@@ -202,7 +202,6 @@ public class NamedPipeServer
                         continue;
                     }
 
-                    _isAuthenticated = true;
                     _logger.LogInformation("[NamedPipeServer] client reconnected and authenticated via handshake");
                     LastClientHeartbeatUtc = DateTimeOffset.UtcNow;
                     OnClientConnected?.Invoke();
@@ -451,6 +450,9 @@ public class NamedPipeServer
                     _logger.LogWarning("[NamedPipeServer] SECURITY: Connecting SessionId={ActualSession} does not match expected SessionId={ExpectedSession}.", actualClientSessionId, _authorizedSessionId.Value);
                     return false;
                 }
+
+                // Set under the lock, so an invalidation after these checks stands.
+                _isAuthenticated = true;
             }
 
             _logger.LogInformation("[NamedPipeServer] Client verified successfully: PID={Pid}, Session={SessionId}.", actualClientPid, actualClientSessionId);

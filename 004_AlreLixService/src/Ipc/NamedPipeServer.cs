@@ -123,7 +123,7 @@ public class NamedPipeServer
     /// <summary>
     /// Returns true if the named pipe is currently connected and authenticated.
     /// </summary>
-    public bool IsClientConnected => _pipeStream != null && _pipeStream.IsConnected && _isAuthenticated;
+    public bool IsClientConnected => _pipeStream is { IsConnected: true } && _isAuthenticated;
 
     public void StartListening(CancellationToken stoppingToken)
     {
@@ -220,9 +220,9 @@ public class NamedPipeServer
                         continue; // This will exit the connection loop and dispose the pipe in finally
                     }
 
-                    // The flag is set before OnClientConnected is dispatched, so handlers can send
-                    // to the client right away.
-                    _isAuthenticated = true;
+                    // ValidateHandshake set the flag under the auth lock, so an invalidation after
+                    // its checks stands. It is set before OnClientConnected is dispatched, so
+                    // handlers can send to the client right away.
                     _logger.LogInformation("[NamedPipeServer] client reconnected and authenticated via handshake");
                     // A fresh connection counts as a heartbeat, so heartbeat checks do not see the
                     // old MinValue or a stale time.
@@ -481,6 +481,8 @@ public class NamedPipeServer
                         actualSessionId, _authorizedSessionId.Value);
                     return false;
                 }
+
+                _isAuthenticated = true;
             }
 
             _logger.LogInformation("[NamedPipeServer] Client verified successfully: PID={Pid}, Session={SessionId}.", actualPid, actualSessionId);

@@ -129,7 +129,8 @@ public class ClientWatchdogWorker : BackgroundService
 
         // Only client instances in the chosen session count; reading SessionId can throw for
         // processes that have already exited, and those are dropped.
-        var targetProcesses = Process.GetProcessesByName("AlreLix.Client")
+        var allProcesses = Process.GetProcessesByName("AlreLix.Client");
+        var targetProcesses = allProcesses
             .Where(p =>
             {
                 try { return p.SessionId == (int)activeSessionId; }
@@ -137,54 +138,62 @@ public class ClientWatchdogWorker : BackgroundService
             })
             .ToList();
 
-        bool isConnected = _pipeServer.IsClientConnected;
-        // Read before the ping, so a pong answering this ping is judged on the next cycle, 3 s
-        // later.
-        TimeSpan heartbeatAge = DateTimeOffset.UtcNow - _pipeServer.LastClientHeartbeatUtc;
-
-        if (isConnected)
+        // Every Process returned by GetProcessesByName is disposed once this cycle is done with it.
+        try
         {
-            await _pipeServer.SendPingAsync();
+            bool isConnected = _pipeServer.IsClientConnected;
+            // Read before the ping, so a pong answering this ping is judged on the next cycle, 3 s
+            // later.
+            TimeSpan heartbeatAge = DateTimeOffset.UtcNow - _pipeServer.LastClientHeartbeatUtc;
 
-            // A connected client with a fresh heartbeat is healthy; otherwise control falls
-            // through to recovery even while the pipe is still connected.
-            if (heartbeatAge < _heartbeatTimeout)
+            if (isConnected)
             {
-                if (_failureCount > 0 || _recoveryFailureCount > 0)
+                await _pipeServer.SendPingAsync();
+
+                // A connected client with a fresh heartbeat is healthy; otherwise control falls
+                // through to recovery even while the pipe is still connected.
+                if (heartbeatAge < _heartbeatTimeout)
                 {
-                    RecordRecoverySuccess();
+                    if (_failureCount > 0 || _recoveryFailureCount > 0)
+                    {
+                        RecordRecoverySuccess();
+                    }
+                    return;
                 }
+            }
+
+            // Backoff is checked before the hung counter increments, so timeouts during backoff are
+            // not counted.
+            if (DateTime.UtcNow < _nextRecoveryAllowedUtc)
+            {
+                _logger.LogDebug("[ClientWatchdog] Recovery in backoff until {AllowedUtc}. Skipping recovery this cycle.", _nextRecoveryAllowedUtc);
                 return;
             }
-        }
 
-        // Backoff is checked before the hung counter increments, so timeouts during backoff are
-        // not counted.
-        if (DateTime.UtcNow < _nextRecoveryAllowedUtc)
-        {
-            _logger.LogDebug("[ClientWatchdog] Recovery in backoff until {AllowedUtc}. Skipping recovery this cycle.", _nextRecoveryAllowedUtc);
-            return;
-        }
-
-        if (targetProcesses.Count == 0)
-        {
-            _logger.LogWarning("[ClientWatchdog] Client process does not exist in Session {SessionId}. Recovering Dead client...", activeSessionId);
-            // A missing process triggers recovery immediately, with no hung threshold.
-            _failureCount = 0;
-            await RecoverClientAsync(activeSessionId, false, targetProcesses, stoppingToken);
-        }
-        else
-        {
-            _failureCount++;
-            if (_failureCount < HungThreshold)
+            if (targetProcesses.Count == 0)
             {
-                _logger.LogWarning("[ClientWatchdog] heartbeat timeout {Count}/3", _failureCount);
+                _logger.LogWarning("[ClientWatchdog] Client process does not exist in Session {SessionId}. Recovering Dead client...", activeSessionId);
+                // A missing process triggers recovery immediately, with no hung threshold.
+                _failureCount = 0;
+                await RecoverClientAsync(activeSessionId, false, targetProcesses, stoppingToken);
             }
             else
             {
-                _logger.LogWarning("[ClientWatchdog] heartbeat timeout 3/3, client considered hung");
-                await RecoverClientAsync(activeSessionId, true, targetProcesses, stoppingToken);
+                _failureCount++;
+                if (_failureCount < HungThreshold)
+                {
+                    _logger.LogWarning("[ClientWatchdog] heartbeat timeout {Count}/3", _failureCount);
+                }
+                else
+                {
+                    _logger.LogWarning("[ClientWatchdog] heartbeat timeout 3/3, client considered hung");
+                    await RecoverClientAsync(activeSessionId, true, targetProcesses, stoppingToken);
+                }
             }
+        }
+        finally
+        {
+            foreach (var p in allProcesses) p.Dispose();
         }
     }
 

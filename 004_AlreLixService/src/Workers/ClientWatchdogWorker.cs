@@ -187,7 +187,7 @@ namespace AlreLix.Service.Workers
                 _pipeServer.InvalidateAuthorization();
                 try
                 {
-                    var proc = Process.GetProcessById(currentManaged.ProcessId);
+                    using var proc = Process.GetProcessById(currentManaged.ProcessId);
                     if (!proc.HasExited)
                     {
                         _logger.LogWarning("[ClientWatchdog] Terminating old session ManagedClient PID={Pid}...", currentManaged.ProcessId);
@@ -219,7 +219,24 @@ namespace AlreLix.Service.Workers
                 }
 
                 string? clientExe = FindClientExecutable();
-                TryRetireLegacyStaleClient(activeSessionId, clientExe, _logger);
+                // Retiring holds the recovery lock and rechecks the managed client, so a client
+                // that a bootstrap request is launching, or has just launched, is not killed.
+                if (!await _recoveryLock.WaitAsync(0, stoppingToken))
+                {
+                    return;
+                }
+                try
+                {
+                    lock (_managedClientLock)
+                    {
+                        if (_managedClient != null) return;
+                    }
+                    TryRetireLegacyStaleClient(activeSessionId, clientExe, _logger);
+                }
+                finally
+                {
+                    _recoveryLock.Release();
+                }
 
                 _logger.LogInformation("[ClientWatchdog] No managed client running in Session {SessionId}. Recovering in background (BackgroundRecovery)...", activeSessionId);
                 // The new client starts with no missed heartbeats carried over from the previous
@@ -233,7 +250,7 @@ namespace AlreLix.Service.Workers
             bool isProcessAlive = false;
             try
             {
-                var proc = Process.GetProcessById(currentManaged.ProcessId);
+                using var proc = Process.GetProcessById(currentManaged.ProcessId);
                 isProcessAlive = !proc.HasExited;
             }
             catch
@@ -571,7 +588,7 @@ namespace AlreLix.Service.Workers
                     {
                         try
                         {
-                            var proc = Process.GetProcessById(_managedClient.ProcessId);
+                            using var proc = Process.GetProcessById(_managedClient.ProcessId);
                             if (!proc.HasExited && proc.SessionId == (int)activeSessionId)
                             {
                                 currentManaged = _managedClient;
@@ -635,7 +652,7 @@ namespace AlreLix.Service.Workers
                 // rather than left unmanaged.
                 try
                 {
-                    var proc = Process.GetProcessById(pid);
+                    using var proc = Process.GetProcessById(pid);
                     processStartTimeUtcTicks = proc.StartTime.ToUniversalTime().Ticks;
                 }
                 catch (Exception ex)
@@ -643,7 +660,7 @@ namespace AlreLix.Service.Workers
                     _logger.LogError(ex, "[ClientWatchdog] Could not retrieve StartTime for launched PID={Pid}. Aborting launch fail-closed.", pid);
                     try
                     {
-                        var killProc = Process.GetProcessById(pid);
+                        using var killProc = Process.GetProcessById(pid);
                         if (!killProc.HasExited)
                         {
                             killProc.Kill();
@@ -678,7 +695,7 @@ namespace AlreLix.Service.Workers
                     _logger.LogError(ex, "[ClientWatchdog] Failed to persist client lease for PID={Pid}. Aborting launch fail-closed.", pid);
                     try
                     {
-                        var killProc = Process.GetProcessById(pid);
+                        using var killProc = Process.GetProcessById(pid);
                         if (!killProc.HasExited)
                         {
                             killProc.Kill();
@@ -741,7 +758,7 @@ namespace AlreLix.Service.Workers
                 _pipeServer.InvalidateAuthorization();
                 try
                 {
-                    var killProc = Process.GetProcessById(pid);
+                    using var killProc = Process.GetProcessById(pid);
                     if (!killProc.HasExited)
                     {
                         killProc.Kill();
@@ -783,7 +800,7 @@ namespace AlreLix.Service.Workers
 
                 try
                 {
-                    var proc = Process.GetProcessById(hungClient.ProcessId);
+                    using var proc = Process.GetProcessById(hungClient.ProcessId);
                     if (!proc.HasExited)
                     {
                         _logger.LogWarning("[ClientWatchdog] Killing hung ManagedClient PID={Pid}...", hungClient.ProcessId);

@@ -273,6 +273,7 @@ public class SignalRWorker : BackgroundService
                             // Failures to kill a process, such as one that has already exited, are
                             // ignored so the relaunch still proceeds.
                             try { proc.Kill(); } catch { }
+                            proc.Dispose();
                         }
 
                         // Start a fresh client instance using SessionLauncher in active session
@@ -321,27 +322,30 @@ public class SignalRWorker : BackgroundService
                         _logger.LogInformation("Executing remote Reconnect command...");
                         if (_hubConnection != null)
                         {
-                            try
+                            // This stop and start runs on the hub connection that delivered this
+                            // command. StopAsync waits for the receive loop running this handler,
+                            // so it runs in the background, a second later, once the result below
+                            // has gone out. StopAsync does not raise the automatic-reconnect path,
+                            // but it does fire Closed, whose handler also tries StartAsync.
+                            var connection = _hubConnection;
+                            _ = Task.Run(async () =>
                             {
-                                // This stop and start runs on the hub connection that delivered
-                                // this command. StopAsync does not raise the automatic-reconnect
-                                // path, but it does fire Closed, whose handler also tries
-                                // StartAsync.
-                                await _hubConnection.StopAsync();
-                                await Task.Delay(1000);
-                                await _hubConnection.StartAsync();
-                                status = "Succeeded";
-                                resultCode = 0;
-                                resultMessage = "SignalR connection successfully re-established";
-                                _logger.LogInformation("SignalR connection successfully re-established by remote Reconnect command");
-                            }
-                            catch (Exception ex)
-                            {
-                                _logger.LogWarning(ex, "Failed to re-establish SignalR connection during Reconnect command");
-                                status = "Failed";
-                                resultCode = -20;
-                                resultMessage = "SignalR reconnection failed to start";
-                            }
+                                try
+                                {
+                                    await Task.Delay(1000);
+                                    await connection.StopAsync();
+                                    await Task.Delay(1000);
+                                    await connection.StartAsync();
+                                    _logger.LogInformation("SignalR connection successfully re-established by remote Reconnect command");
+                                }
+                                catch (Exception ex)
+                                {
+                                    _logger.LogWarning(ex, "Failed to re-establish SignalR connection during Reconnect command");
+                                }
+                            });
+                            status = "Succeeded";
+                            resultCode = 0;
+                            resultMessage = "SignalR reconnect scheduled";
                         }
                         else
                         {

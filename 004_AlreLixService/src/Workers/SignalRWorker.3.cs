@@ -127,8 +127,9 @@ namespace AlreLix.Service.Workers
                     return;
                 }
 
-                var pubKey = _config["AlreLix:UpdatePublicKey"] ?? AlreLix.Shared.Security.UpdatePackageSigner.DefaultTestPublicKeyBase64;
-                var isValidSignature = AlreLix.Shared.Security.UpdatePackageSigner.VerifyHashHex(cmd.ExpectedSha256, cmd.ManifestSignature, pubKey);
+                // Without a configured AlreLix:UpdatePublicKey no package is accepted.
+                var pubKey = _config["AlreLix:UpdatePublicKey"];
+                var isValidSignature = !string.IsNullOrWhiteSpace(pubKey) && AlreLix.Shared.Security.UpdatePackageSigner.VerifyHashHex(cmd.ExpectedSha256, cmd.ManifestSignature, pubKey);
                 if (!isValidSignature)
                 {
                     _logger.LogError("Digital signature verification failed for update {RunId}", cmd.UpdateRunId);
@@ -199,10 +200,10 @@ namespace AlreLix.Service.Workers
                 Directory.CreateDirectory(updaterAgentDir);
                 var agentPath = Path.Combine(updaterAgentDir, "AlreLix.UpdateAgent.exe");
 
-                // 复制 Agent 程序到稳定执行路径
-                if (!File.Exists(agentPath))
+                // 复制 Agent 程序到稳定执行路径 (随服务发布的较新 Agent 替换旧副本)
+                var sourceAgentPath = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "AlreLix.UpdateAgent.exe");
+                if (!File.Exists(agentPath) || File.GetLastWriteTimeUtc(sourceAgentPath) > File.GetLastWriteTimeUtc(agentPath))
                 {
-                    var sourceAgentPath = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "AlreLix.UpdateAgent.exe");
                     if (File.Exists(sourceAgentPath))
                     {
                         File.Copy(sourceAgentPath, agentPath, true);
@@ -242,7 +243,8 @@ namespace AlreLix.Service.Workers
                 }
                 else
                 {
-                    _logger.LogWarning("UpdateAgent binary not found at {AgentPath}. Running in simulated/direct mode.", agentPath);
+                    _logger.LogWarning("UpdateAgent binary not found at {AgentPath}. Update not installed.", agentPath);
+                    await ReportUpdateStatusAsync(cmd.UpdateRunId, "Failed", "UpdateAgentNotFound", "UpdateAgent binary not found.");
                 }
             }
             catch (Exception ex)
@@ -298,17 +300,22 @@ namespace AlreLix.Service.Workers
 
                 if (File.Exists(stateFile))
                 {
-                    var content = File.ReadAllText(stateFile);
-                    using var doc = JsonDocument.Parse(content);
-                    if (doc.RootElement.TryGetProperty("installationId", out var idEl) ||
-                        doc.RootElement.TryGetProperty("InstallationId", out idEl))
+                    // A malformed state file is replaced below by one holding a new id.
+                    try
                     {
-                        var id = idEl.GetString();
-                        if (!string.IsNullOrWhiteSpace(id) && id.StartsWith("inst_") && id.Length <= 50)
+                        var content = File.ReadAllText(stateFile);
+                        using var doc = JsonDocument.Parse(content);
+                        if (doc.RootElement.TryGetProperty("installationId", out var idEl) ||
+                            doc.RootElement.TryGetProperty("InstallationId", out idEl))
                         {
-                            return id;
+                            var id = idEl.GetString();
+                            if (!string.IsNullOrWhiteSpace(id) && id.StartsWith("inst_") && id.Length <= 50)
+                            {
+                                return id;
+                            }
                         }
                     }
+                    catch (JsonException) { }
                 }
 
                 var newId = $"inst_{Guid.NewGuid():D}";

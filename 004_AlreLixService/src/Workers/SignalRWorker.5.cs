@@ -243,6 +243,13 @@ public partial class SignalRWorker : BackgroundService
             }
             catch (Exception ex) when (!ct.IsCancellationRequested)
             {
+                // The connection this attempt built, started or not, is disposed so the next
+                // attempt does not leave it live beside the new one.
+                if (_hubConnection != null)
+                {
+                    try { await _hubConnection.DisposeAsync(); } catch { }
+                    _hubConnection = null;
+                }
                 _isRealtimeReady = false;
                 _realtimeChannelState = "Reconnecting";
                 int delaySec = backoffs[Math.Min(attempt - 1, backoffs.Length - 1)];

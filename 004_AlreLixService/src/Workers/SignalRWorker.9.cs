@@ -199,6 +199,7 @@ public partial class SignalRWorker : BackgroundService
                         // Kill failures are ignored so that a process that already exited or
                         // cannot be killed does not stop the relaunch.
                         try { p.Kill(); } catch { }
+                        p.Dispose();
                     }
 
                     // Lookup order: next to the service binary first, then the two install

@@ -69,6 +69,21 @@ public class ServiceStartTests
     }
 
     [Fact]
+    public async Task AConnectionWhoseHeartbeatIsRefusedIsClosedBeforeTheRetryConnects()
+    {
+        await using var host = await ServiceHost.StartAsync(null, "--Stub:RefuseHeartbeats=1");
+        await host.ActivateAsync();
+
+        await host.StartServiceAsync();
+        await ServiceHost.WaitUntilAsync(async () => (await HeartbeatsAsync(host)).Count >= 1);
+
+        Assert.Contains(host.Log, l => l.Contains("Connection attempt #1 failed"));
+        // The stand-in counts the device's open hub connections: only the retry's stays open.
+        await ServiceHost.WaitUntilAsync(async () =>
+            (await host.Stub.GetFromJsonAsync<List<JsonElement>>("/stub/devices"))!.Single().GetProperty("connections").GetInt32() == 1, 5);
+    }
+
+    [Fact]
     public async Task AWrongTokenIsRefusedAndRetriedWithoutStoppingUntilTheFileHoldsTheRightOne()
     {
         await using var host = await ServiceHost.StartAsync();
