@@ -69,10 +69,9 @@ namespace AlreLix.Setup
         {
             // The box uppercases input already; ToUpperInvariant here only affects the comparison.
             // A dash is added once the fourth character arrives, e.g. "H8K4" becomes "H8K4-".
-            // Deleting back past the dash leaves four characters with no dash, so the dash is
-            // added again.
+            // Only typing adds it, so deleting back past the dash leaves it deleted.
             var text = TxtActivationCode.Text.ToUpperInvariant();
-            if (text.Length == 4 && !text.Contains("-"))
+            if (text.Length == 4 && !text.Contains("-") && e.Changes.Any(c => c.AddedLength > 0))
             {
                 TxtActivationCode.Text = text + "-";
                 TxtActivationCode.CaretIndex = TxtActivationCode.Text.Length;

@@ -142,7 +142,8 @@ public class DeploymentService
                 CreateNoWindow = true,
                 UseShellExecute = false
             };
-            Process.Start(psi)?.WaitForExit(3000);
+            using var icacls = Process.Start(psi);
+            icacls?.WaitForExit(3000);
         }
         catch { }
 

@@ -35,6 +35,7 @@ public class SelfCheckService
         var cProcs = Process.GetProcessesByName("AlreLix.Client");
         // Client presence is recorded but does not count toward AllPassed.
         report.ClientRunning = cProcs.Length > 0;
+        foreach (var p in cProcs) p.Dispose();
 
         if (!report.ServiceRunning)
         {

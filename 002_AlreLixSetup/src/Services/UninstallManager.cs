@@ -64,7 +64,9 @@ public class UninstallManager
                 FileName = "cmd.exe",
                 Arguments = cmdArgs,
                 CreateNoWindow = true,
-                UseShellExecute = false
+                UseShellExecute = false,
+                // Outside the folder being removed, which the uninstaller may have been started from.
+                WorkingDirectory = Path.GetTempPath()
             };
             Process.Start(psi);
         }
