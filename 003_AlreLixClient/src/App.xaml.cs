@@ -426,6 +426,12 @@ public partial class App : Application
             if (_ipcClient != null)
             {
                 state = await _ipcClient.GetClientStateAsync();
+                // Another call may have opened the window during the await; that window is kept
+                // rather than orphaned by a second one.
+                if (_activeUiWindow != null)
+                {
+                    return;
+                }
             }
 
             // With no IPC client or no state returned, the window opens on an unbound, unactivated

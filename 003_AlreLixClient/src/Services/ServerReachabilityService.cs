@@ -209,7 +209,7 @@ public sealed class ServerReachabilityService : IDisposable
                 // A 5 s cap per probe, in addition to the HttpClient timeout.
                 cts.CancelAfter(TimeSpan.FromSeconds(5));
 
-                var response = await _httpClient.GetAsync(_targetHealthUrl, HttpCompletionOption.ResponseHeadersRead, cts.Token).ConfigureAwait(false);
+                using var response = await _httpClient.GetAsync(_targetHealthUrl, HttpCompletionOption.ResponseHeadersRead, cts.Token).ConfigureAwait(false);
                 if (response.IsSuccessStatusCode)
                 {
                     isSuccess = true;

@@ -41,17 +41,22 @@ namespace AlreLix.Client.Views
             InitializeComponent();
 
             // Fetches only when there is no live code, so reloading the view keeps an unexpired
-            // code. If Initialize has not run yet, the fetch returns at once because the client is
-            // null.
+            // code and resumes its countdown. If Initialize has not run yet, the fetch returns at
+            // once because the client is null.
             Loaded += (s, e) =>
             {
                 if (_pairingExpiresAt == DateTimeOffset.MinValue || DateTimeOffset.UtcNow >= _pairingExpiresAt)
                 {
                     _ = FetchPairingCodeAsync();
                 }
+                else
+                {
+                    _pairingTimer?.Start();
+                }
             };
 
-            Unloaded += (s, e) => StopTimer();
+            // Pauses the countdown, keeping the timer so Loaded can resume it.
+            Unloaded += (s, e) => _pairingTimer?.Stop();
         }
 
         public void Initialize(IpcClient ipcClient)
@@ -168,6 +173,7 @@ namespace AlreLix.Client.Views
             }
             else
             {
+                StopTimer();
                 PairingCodeText.Text = "等待获取";
                 ErrorMessageText.Text = session.ErrorMessage ?? "获取配对码失败，请重试";
                 ErrorMessageText.Visibility = Visibility.Visible;
@@ -208,6 +214,7 @@ namespace AlreLix.Client.Views
             }
             catch (Exception ex)
             {
+                StopTimer();
                 PairingCodeText.Text = "等待获取";
                 ErrorMessageText.Text = $"获取配对码异常: {ex.Message}";
                 ErrorMessageText.Visibility = Visibility.Visible;
@@ -262,8 +269,7 @@ namespace AlreLix.Client.Views
         }
 
         /// <summary>
-        /// Does nothing when no timer is running. Also runs on Unloaded so a detached view stops
-        /// ticking.
+        /// Does nothing when no timer is running.
         /// </summary>
         public void StopTimer()
         {

@@ -30,15 +30,20 @@ namespace AlreLix.Client.Views
 
             Loaded += (s, e) =>
             {
-                // Fetches only when there is no live code. Before Initialize, the fetch returns at
-                // once on the null client.
+                // Fetches only when there is no live code, else resumes its countdown. Before
+                // Initialize, the fetch returns at once on the null client.
                 if (_expiresAt == DateTimeOffset.MinValue || DateTimeOffset.UtcNow >= _expiresAt)
                 {
                     _ = FetchPairingSessionAsync(forceFresh: false);
                 }
+                else
+                {
+                    _countdownTimer?.Start();
+                }
             };
 
-            Unloaded += (s, e) => StopTimer();
+            // Pauses the countdown, keeping the timer so Loaded can resume it.
+            Unloaded += (s, e) => _countdownTimer?.Stop();
         }
 
         public void Initialize(IpcClient ipcClient)
@@ -79,6 +84,7 @@ namespace AlreLix.Client.Views
             }
             else
             {
+                StopTimer();
                 // Matches the placeholder set in the XAML.
                 PairingCodeText.Text = "--------";
                 ErrorMessageText.Text = session.ErrorMessage ?? "获取配对码失败，请重试";
@@ -111,6 +117,7 @@ namespace AlreLix.Client.Views
             }
             catch (Exception ex)
             {
+                StopTimer();
                 PairingCodeText.Text = "--------";
                 ErrorMessageText.Text = $"获取配对码异常: {ex.Message}";
                 ErrorMessageText.Visibility = Visibility.Visible;

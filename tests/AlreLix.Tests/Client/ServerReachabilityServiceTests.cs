@@ -26,4 +26,19 @@ public class ServerReachabilityServiceTests
         await service.CheckReachabilityAsync();
         Assert.Equal(ServerReachabilityState.Unreachable, service.CurrentState);
     }
+
+    [Fact]
+    public async Task RepeatedProbesOnOneConnectionStayReachable()
+    {
+        await using var server = StubServerApp.Build(new[] { "--urls", "http://127.0.0.1:0" });
+        await server.StartAsync();
+        var client = new HttpClient(new SocketsHttpHandler { MaxConnectionsPerServer = 1 }) { Timeout = TimeSpan.FromSeconds(2) };
+        using var service = new ServerReachabilityService(client, TimeSpan.FromSeconds(20), startLoop: false);
+        service.ConfigureServerUrl(server.Urls.Single());
+
+        // A probe that left its response undisposed would hold the only connection, and the later
+        // probes would time out.
+        for (int i = 0; i < 4; i++) await service.CheckReachabilityAsync();
+        Assert.Equal(ServerReachabilityState.Reachable, service.CurrentState);
+    }
 }
