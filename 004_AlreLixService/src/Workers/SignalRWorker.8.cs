@@ -177,6 +177,7 @@ public partial class SignalRWorker : BackgroundService
         var clientProc = Process.GetProcessesByName("AlreLix.Client");
         // Any process with this name counts, whichever user or session runs it.
         bool clientRunning = clientProc.Length > 0;
+        foreach (var p in clientProc) p.Dispose();
         SelfCheckStatus clientStatus;
         string clientCode, clientSummary;
 
