@@ -824,7 +824,7 @@ namespace AlreLix.Client.Services
                     if (WindowsEdgeTtsService._isInteractiveSpeechActive)
                     {
                         Log($"[AudioEngine] Skipping Edge/Enhanced online streaming TTS because local SAPI interactive dialog recitation is active (gen={lease.Generation}). Falling back to local SAPI SpeechSynthesizer directly.");
-                        WindowsApiApiLocalErrorReporter.OnLocalAudioEngineFallbackDetected?.Invoke();
+                        LocalVoiceFallbackReporter.OnLocalAudioEngineFallbackDetected?.Invoke();
                         ExecuteSapiFallback(message, lease, voice);
                         // The flag is consumed: it is cleared after one message has been routed to
                         // SAPI.
