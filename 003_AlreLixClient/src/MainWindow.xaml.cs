@@ -427,7 +427,7 @@ namespace AlreLix.Client
                     while (TxtMessage.DesiredSize.Height > (availableTextHeight - 2) && TxtMessage.FontSize > minFontBoundary)
                     {
                         TxtMessage.FontSize = Math.Max(minFontBoundary, TxtMessage.FontSize - 0.5);
-                        TxtMessage.LineHeight = Math.Round(TxtMessage.FontSize * 1.25);
+                        TxtMessage.LineHeight = Math.Round(TxtMessage.FontSize * NotificationLayoutEngine.LineHeightRatio);
                         TxtMessage.Measure(new Size(safeMaxWidth, double.PositiveInfinity));
                     }
 
