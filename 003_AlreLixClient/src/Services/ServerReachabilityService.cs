@@ -105,9 +105,9 @@ public sealed class ServerReachabilityService : IDisposable
                 {
                     var json = File.ReadAllText(path);
                     using var doc = System.Text.Json.JsonDocument.Parse(json);
-                    if (doc.RootElement.TryGetProperty("AlreLix", out var cn))
+                    if (doc.RootElement.TryGetProperty("AlreLix", out var section))
                     {
-                        if (cn.TryGetProperty("ServerUrl", out var urlEl))
+                        if (section.TryGetProperty("ServerUrl", out var urlEl))
                         {
                             var url = urlEl.GetString();
                             if (!string.IsNullOrWhiteSpace(url))
