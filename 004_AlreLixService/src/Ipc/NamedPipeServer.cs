@@ -94,7 +94,6 @@ public class NamedPipeServer
         }
     }
 
-    // --- P1 Services ---
     public DateTimeOffset LastClientHeartbeatUtc { get; private set; } = DateTimeOffset.MinValue;
     public DateTimeOffset LastClientPongUtc { get; private set; } = DateTimeOffset.MinValue;
     public event Func<AckReceiptDto, Task>? OnAckReceived;
