@@ -865,8 +865,7 @@ public class NamedPipeServer
             Type = IpcCommandType.Ping,
             PayloadJson = DateTimeOffset.UtcNow.ToString("O")
         };
-        bool result = await SendMessageInternalAsync(message);
-        return result;
+        return await SendMessageInternalAsync(message);
     }
 
     public async Task<bool> SendPingAndWaitForPongAsync(TimeSpan timeout, CancellationToken ct = default)
@@ -967,8 +966,7 @@ public class NamedPipeServer
 
             try
             {
-                var result = await tcs.Task;
-                return result;
+                return await tcs.Task;
             }
             catch (TaskCanceledException)
             {

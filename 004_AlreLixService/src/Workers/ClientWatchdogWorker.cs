@@ -613,8 +613,7 @@ namespace AlreLix.Service.Workers
                     {
                         return true;
                     }
-                    bool woke = await TryWakeExistingClientUiAsync(activeSessionId, stoppingToken);
-                    return woke;
+                    return await TryWakeExistingClientUiAsync(activeSessionId, stoppingToken);
                 }
 
                 string? clientExe = FindClientExecutable();
