@@ -335,16 +335,16 @@ public class NamedPipeServer
 
         // Fallback scan for a session with a signed-in user, such as a remote session while the
         // console is empty. It covers only IDs 1 to 32 and returns the lowest match.
-        for (uint sid = 1; sid <= 32; sid++)
+        for (uint candidateSessionId = 1; candidateSessionId <= 32; candidateSessionId++)
         {
-            if (WTSQueryUserToken(sid, out nint token))
+            if (WTSQueryUserToken(candidateSessionId, out nint token))
             {
                 try
                 {
                     using var identity = new WindowsIdentity(token);
                     if (identity.User != null)
                     {
-                        return (sid, identity.User);
+                        return (candidateSessionId, identity.User);
                     }
                 }
                 finally
@@ -361,8 +361,8 @@ public class NamedPipeServer
             var sid = WindowsIdentity.GetCurrent().User;
             if (sid != null)
             {
-                uint currentSid = (uint)Process.GetCurrentProcess().SessionId;
-                return (currentSid, sid);
+                uint currentSessionId = (uint)Process.GetCurrentProcess().SessionId;
+                return (currentSessionId, sid);
             }
         }
         catch { }
