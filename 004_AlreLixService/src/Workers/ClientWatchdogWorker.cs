@@ -892,10 +892,10 @@ namespace AlreLix.Service.Workers
             }
 
             string baseDir = AppContext.BaseDirectory;
-            string commonDir = Path.GetFullPath(Path.Combine(baseDir, @"..\Client\AlreLix.Client.exe"));
-            if (File.Exists(commonDir))
+            string siblingClientExe = Path.GetFullPath(Path.Combine(baseDir, @"..\Client\AlreLix.Client.exe"));
+            if (File.Exists(siblingClientExe))
             {
-                return commonDir;
+                return siblingClientExe;
             }
 
             string[] possiblePaths = new[]
