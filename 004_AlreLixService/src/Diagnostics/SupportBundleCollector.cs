@@ -127,12 +127,12 @@ public sealed class SupportBundleCollector : ISupportBundleCollector
         var baseWorkDir = workDir;
         if (string.IsNullOrWhiteSpace(baseWorkDir))
         {
-            var systemDrive = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            if (string.IsNullOrWhiteSpace(systemDrive))
+            var dataRoot = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+            if (string.IsNullOrWhiteSpace(dataRoot))
             {
-                systemDrive = Path.GetTempPath();
+                dataRoot = Path.GetTempPath();
             }
-            baseWorkDir = Path.Combine(systemDrive, "AlreLix", "SupportBundles", "work", command.SupportBundleId);
+            baseWorkDir = Path.Combine(dataRoot, "AlreLix", "SupportBundles", "work", command.SupportBundleId);
         }
 
         Directory.CreateDirectory(baseWorkDir);
