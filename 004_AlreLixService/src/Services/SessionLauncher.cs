@@ -238,8 +238,8 @@ namespace AlreLix.Service.Services
                 si.wShowWindow = wShowWindow;
 
                 string? workDir = Path.GetDirectoryName(exePath);
-                string commandLine = BuildCommandLineArgs(launchToken!, intent);
-                string cmdLine = $"\"{exePath}\" {commandLine}";
+                string commandLineArgs = BuildCommandLineArgs(launchToken!, intent);
+                string cmdLine = $"\"{exePath}\" {commandLineArgs}";
 
                 uint creationFlags = GetCreationFlags(envBlock != IntPtr.Zero);
 
