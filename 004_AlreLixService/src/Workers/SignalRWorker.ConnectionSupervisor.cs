@@ -268,10 +268,10 @@ public partial class SignalRWorker : BackgroundService
     private void LogOnlyNotify(string msg) => _logger.LogInformation("{Msg}", msg);
     private void LogOnlyInfoNotify(string msg) => _logger.LogInformation("{Msg}", msg);
     private void LogOnlyWarnNotify(string msg) => _logger.LogInformation("{Msg}", msg);
-    private async Task<(bool ok, string msg)> RunUpdateClassNameNotifyWrapper(UpdateClassNameRequestDto dto) { var res = await ExecuteUpdateClassNameAsync(dto); return res; }
-    private async Task<(bool ok, string msg, int expiresInSeconds, string pairingId)> RunRequestPairingModeNotifyWrapper() { var res = await ExecuteRequestPairingModeAsync(); return res; }
-    private async Task<PairingSessionDto> RunRequestPairingSessionNotifyWrapper(PairingPurpose purpose) { var res = await ExecuteRequestPairingSessionAsync(purpose, forceRefresh: false); return res; }
-    private async Task<PairingSessionDto> RunRequestPairingSessionForceRefreshNotifyWrapper(PairingPurpose purpose, bool forceRefresh) { var res = await ExecuteRequestPairingSessionAsync(purpose, forceRefresh); return res; }
+    private async Task<(bool ok, string msg)> RunUpdateClassNameNotifyWrapper(UpdateClassNameRequestDto dto) { return await ExecuteUpdateClassNameAsync(dto); }
+    private async Task<(bool ok, string msg, int expiresInSeconds, string pairingId)> RunRequestPairingModeNotifyWrapper() { return await ExecuteRequestPairingModeAsync(); }
+    private async Task<PairingSessionDto> RunRequestPairingSessionNotifyWrapper(PairingPurpose purpose) { return await ExecuteRequestPairingSessionAsync(purpose, forceRefresh: false); }
+    private async Task<PairingSessionDto> RunRequestPairingSessionForceRefreshNotifyWrapper(PairingPurpose purpose, bool forceRefresh) { return await ExecuteRequestPairingSessionAsync(purpose, forceRefresh); }
     private async Task<ClientStateSnapshotDto> RunGetClientStateSnapshotNotifyWrapper() => await Task.FromResult(BuildClientStateSnapshot());
 
     private void OnCredentialsFileChanged(object sender, FileSystemEventArgs e)

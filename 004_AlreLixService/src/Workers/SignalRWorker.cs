@@ -288,29 +288,24 @@ public partial class SignalRWorker : BackgroundService
         // Hook rename request handler.
         _pipeServer.OnUpdateClassNameRequested += async dto =>
         {
-            var result = await ExecuteUpdateClassNameAsync(dto);
-            return result;
+            return await ExecuteUpdateClassNameAsync(dto);
         };
         // Hook pairing-mode request handler.
         _pipeServer.OnRequestPairingMode += async () =>
         {
-            var result = await ExecuteRequestPairingModeAsync();
-            return result;
+            return await ExecuteRequestPairingModeAsync();
         };
         _pipeServer.OnRequestPairingSession += async purpose =>
         {
-            var result = await ExecuteRequestPairingSessionAsync(purpose, forceRefresh: false);
-            return result;
+            return await ExecuteRequestPairingSessionAsync(purpose, forceRefresh: false);
         };
         _pipeServer.OnRequestPairingSessionEx += async (purpose, forceRefresh) =>
         {
-            var result = await ExecuteRequestPairingSessionAsync(purpose, forceRefresh);
-            return result;
+            return await ExecuteRequestPairingSessionAsync(purpose, forceRefresh);
         };
         _pipeServer.OnGetClientStateRequested += async () =>
         {
-            var snapshot = await Task.FromResult(BuildClientStateSnapshot());
-            return snapshot;
+            return await Task.FromResult(BuildClientStateSnapshot());
         };
     }
 
