@@ -256,8 +256,7 @@ public partial class SignalRWorker : BackgroundService
                 // Random.Next has an exclusive upper bound, so jitter is 100–499 ms on top of the
                 // backoff.
                 int jitterMs = System.Random.Shared.Next(100, 500);
-                string retryMsg = $"连接重试中 ({attempt}次重试，{delaySec}秒后继续)...";
-                _channelDetail = retryMsg;
+                _channelDetail = $"连接重试中 ({attempt}次重试，{delaySec}秒后继续)...";
 
                 _logger.LogWarning(ex, "[Supervisor] Connection attempt #{Attempt} failed: {Message}. Retrying in {Sec}s...", attempt, ex.Message, delaySec);
                 await PushClientStateSnapshotIfChangedAsync(force: false);

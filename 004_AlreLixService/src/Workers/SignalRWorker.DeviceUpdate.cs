@@ -342,8 +342,7 @@ namespace AlreLix.Service.Workers
                 client.DefaultRequestHeaders.Add("X-Device-Id", _credentials.DeviceId);
                 client.DefaultRequestHeaders.Add("X-Device-Token", _credentials.DeviceToken);
 
-                var serverBase = _serverBaseUrl;
-                var url = $"{serverBase}/api/device/class-name";
+                var url = $"{_serverBaseUrl}/api/device/class-name";
                 var updateReq = new { className = req.ClassName };
                 var response = await client.PutAsJsonAsync(url, updateReq);
                 var content = await response.Content.ReadAsStringAsync();

@@ -208,7 +208,7 @@ public partial class SignalRWorker : BackgroundService
         var licenseStatusStr = !isLicenseExpired ? (_currentLicenseStatus?.Status ?? "Valid") : "Expired";
         var canNormal = !isLicenseExpired && (_currentLicenseStatus?.CanReceiveNormalNotifications ?? true);
 
-        var snapshot = new ClientStateSnapshotDto
+        return new ClientStateSnapshotDto
         {
             BindingState = isBound ? AlreLix.Shared.Enums.DeviceBindingState.Activated : AlreLix.Shared.Enums.DeviceBindingState.Unactivated,
             ProvisioningState = isBound ? "Activated" : "Unactivated",
@@ -233,8 +233,6 @@ public partial class SignalRWorker : BackgroundService
             ServiceInstanceId = _serviceInstanceId,
             StateRevision = _stateRevision
         };
-
-        return snapshot;
     }
 
     private void UpdateIpcClientSnapshot(bool force = false)
@@ -498,7 +496,6 @@ public partial class SignalRWorker : BackgroundService
                 UpdateIpcClientSnapshot();
                 _logger.LogInformation("[Binding] Saved new binding to: {Path}", _credManager.CredentialsPath);
 
-                var safeClassId = classId;
                 ClassItem? foundClass = null;
                 string resolvedName = "(未命名班级)";
 
@@ -516,7 +513,7 @@ public partial class SignalRWorker : BackgroundService
                             var tenant = await catResp.Content.ReadFromJsonAsync<TenantCatalogDto>();
                             if (tenant != null && tenant.Classes != null)
                             {
-                                foundClass = tenant.Classes.FirstOrDefault(c => c.Id == safeClassId);
+                                foundClass = tenant.Classes.FirstOrDefault(c => c.Id == classId);
                             }
                         }
                     }
@@ -527,7 +524,7 @@ public partial class SignalRWorker : BackgroundService
 
                     if (foundClass == null && _credentials.CachedClasses != null)
                     {
-                        foundClass = _credentials.CachedClasses.FirstOrDefault(c => c.Id == safeClassId);
+                        foundClass = _credentials.CachedClasses.FirstOrDefault(c => c.Id == classId);
                     }
                 }
 
@@ -551,10 +548,10 @@ public partial class SignalRWorker : BackgroundService
 
                 await _pipeServer.SendBindingStatusToClientAsync(
                     bound: true,
-                    classId: safeClassId,
+                    classId: classId,
                     classDisplayName: forwardedDisplayName,
                     tenantId: _credentials?.TenantId);
-                _logger.LogInformation("[Binding] Forwarded Bounded Status → {DisplayName} ({ClassId})", forwardedDisplayName, safeClassId);
+                _logger.LogInformation("[Binding] Forwarded Bounded Status → {DisplayName} ({ClassId})", forwardedDisplayName, classId);
                 UpdateIpcClientSnapshot(force: true);
             }
             catch (Exception ex)
