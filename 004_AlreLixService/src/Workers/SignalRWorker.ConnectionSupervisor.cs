@@ -142,7 +142,7 @@ public partial class SignalRWorker : BackgroundService
         if (freshCreds == null || string.IsNullOrEmpty(freshCreds.DeviceId) || string.IsNullOrEmpty(freshCreds.DeviceToken))
         {
             _logger.LogInformation("[Supervisor] Credentials not found on disk. Attempting auto-bootstrap from server...");
-            var (ok, msg, staleCount, msgId) = await BootstrapDeviceFromServerAsync(ct);
+            var (ok, pairingCode, ttlSeconds, errorMessage) = await BootstrapDeviceFromServerAsync(ct);
             if (ok)
             {
                 freshCreds = _credManager.LoadCredentials();
@@ -181,7 +181,7 @@ public partial class SignalRWorker : BackgroundService
             if (_credentials == null || string.IsNullOrWhiteSpace(_credentials.DeviceId) || string.IsNullOrWhiteSpace(_credentials.DeviceToken))
             {
                 _logger.LogWarning("[Supervisor] Cannot connect: Credentials missing or incomplete on attempt #{Attempt}.", attempt);
-                var (ok, msg, staleCount, msgId) = await BootstrapDeviceFromServerAsync(ct);
+                var (ok, pairingCode, ttlSeconds, errorMessage) = await BootstrapDeviceFromServerAsync(ct);
                 if (ok)
                 {
                     _credentials = _credManager.LoadCredentials();
@@ -268,7 +268,7 @@ public partial class SignalRWorker : BackgroundService
     private void LogOnlyInfoNotify(string msg) => _logger.LogInformation("{Msg}", msg);
     private void LogOnlyWarnNotify(string msg) => _logger.LogInformation("{Msg}", msg);
     private async Task<(bool ok, string msg)> RunUpdateClassNameNotifyWrapper(UpdateClassNameRequestDto dto) { return await ExecuteUpdateClassNameAsync(dto); }
-    private async Task<(bool ok, string msg, int expiresInSeconds, string pairingId)> RunRequestPairingModeNotifyWrapper() { return await ExecuteRequestPairingModeAsync(); }
+    private async Task<(bool ok, string pairingCode, int expiresInSeconds, string errorMessage)> RunRequestPairingModeNotifyWrapper() { return await ExecuteRequestPairingModeAsync(); }
     private async Task<PairingSessionDto> RunRequestPairingSessionNotifyWrapper(PairingPurpose purpose) { return await ExecuteRequestPairingSessionAsync(purpose, forceRefresh: false); }
     private async Task<PairingSessionDto> RunRequestPairingSessionForceRefreshNotifyWrapper(PairingPurpose purpose, bool forceRefresh) { return await ExecuteRequestPairingSessionAsync(purpose, forceRefresh); }
     private async Task<ClientStateSnapshotDto> RunGetClientStateSnapshotNotifyWrapper() => await Task.FromResult(BuildClientStateSnapshot());
