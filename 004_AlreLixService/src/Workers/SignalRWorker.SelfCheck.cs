@@ -47,14 +47,14 @@ public partial class SignalRWorker : BackgroundService
         // 2. HTTPS ping check
         try
         {
-            using var handler = new HttpClient();
+            using var httpClient = new HttpClient();
             // A null request compares as null > 0, which is false, so a missing request or a
             // timeout of zero or less gets 5 seconds.
-            handler.Timeout = TimeSpan.FromSeconds(req?.TimeoutSeconds > 0 ? req.TimeoutSeconds : 5);
+            httpClient.Timeout = TimeSpan.FromSeconds(req?.TimeoutSeconds > 0 ? req.TimeoutSeconds : 5);
             if (_credentials != null)
             {
-                handler.DefaultRequestHeaders.Add("X-Device-Id", _credentials.DeviceId);
-                handler.DefaultRequestHeaders.Add("X-Device-Token", _credentials.DeviceToken);
+                httpClient.DefaultRequestHeaders.Add("X-Device-Id", _credentials.DeviceId);
+                httpClient.DefaultRequestHeaders.Add("X-Device-Token", _credentials.DeviceToken);
             }
 
             // GetAsync reads the whole body by default, so this latency covers the download as
@@ -62,7 +62,7 @@ public partial class SignalRWorker : BackgroundService
             var sw = System.Diagnostics.Stopwatch.StartNew();
             // A timeout throws here and is handled by the outer catch as HTTPS_EXCEPTION, with the
             // clock check skipped.
-            var response = await handler.GetAsync($"{_serverBaseUrl}/api/device/ping");
+            var response = await httpClient.GetAsync($"{_serverBaseUrl}/api/device/ping");
             sw.Stop();
             var latencyMs = sw.ElapsedMilliseconds;
 
