@@ -222,10 +222,10 @@ public partial class SignalRWorker : BackgroundService
                         // client authorized.
                         _pipeServer.InvalidateAuthorization();
                         var authNonce = Guid.NewGuid().ToString("N");
-                        var (started, pid, sessionId, launchCtx) = Services.SessionLauncher.LaunchProcessInUserSession(clientPath, WTSGetActiveConsoleSessionId(), authNonce, ClientLaunchIntent.BackgroundRecovery, _logger);
+                        var (started, pid, sessionId, launchToken) = Services.SessionLauncher.LaunchProcessInUserSession(clientPath, WTSGetActiveConsoleSessionId(), authNonce, ClientLaunchIntent.BackgroundRecovery, _logger);
                         if (started)
                         {
-                            _pipeServer.SetAuthorizedClient(launchCtx, pid, sessionId);
+                            _pipeServer.SetAuthorizedClient(launchToken, pid, sessionId);
                             resultMessage = $"Client successfully launched in session {sessionId} (PID: {pid})";
                         }
                         else
