@@ -237,7 +237,7 @@ public partial class SignalRWorker : BackgroundService
                 // The outbox flush runs in the background; break ends the loop as soon as the
                 // session is ready.
                 ObserveBackgroundTask(FlushAckOutboxAsync(ct), "ReadyAckOutboxFlush");
-                // 2 s after the link is ready a health snapshot goes to health_status.json; .MainLoop's timer repeats it every 30 s.
+                // 2 s after the link is ready a health snapshot goes to health_status.json; ExecuteAsync's timer repeats it every 30 s.
                 ObserveBackgroundTask(Task.Run(async () => { await Task.Delay(2000, ct); await ExecuteSelfCheckSnapshotOnSchedule(); }), "InitialSelfCheckSnapshot");
                 break;
             }
